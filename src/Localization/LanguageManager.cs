@@ -12,7 +12,6 @@ using Volo.Abp.BackgroundJobs;
 using Volo.Abp.Domain.Repositories;
 using Volo.Abp.Domain.Services;
 using Volo.Abp.EventBus.Local;
-using Volo.Abp.GuidGenerators;
 using Volo.Abp.Localization;
 
 namespace RenraTia.Localization;
