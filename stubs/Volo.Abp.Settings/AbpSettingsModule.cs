@@ -6,12 +6,13 @@
  */
 using System.Linq;
 using Microsoft.Extensions.DependencyInjection;
+using Volo.Abp.Localization;
 using Volo.Abp.Modularity;
 using Volo.Abp.Security;
 
 namespace Volo.Abp.Settings;
 
-[DependsOn(typeof(AbpSecurityModule))]
+[DependsOn(typeof(AbpLocalizationModule), typeof(AbpSecurityModule))]
 public class AbpSettingsModule : AbpModule
 {
     public override void PostConfigureServices(ServiceConfigurationContext context)
