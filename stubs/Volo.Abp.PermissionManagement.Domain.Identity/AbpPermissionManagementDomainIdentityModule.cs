@@ -6,7 +6,7 @@ using Volo.Abp.Modularity;
 
 namespace Volo.Abp.PermissionManagement.Identity;
 
-[DependsOn(typeof(AbpPermissionManagementDomainModule))]
+[DependsOn(typeof(AbpPermissionManagementDomainModule), typeof(Volo.Abp.Identity.AbpIdentityDomainModule))]
 public class AbpPermissionManagementDomainIdentityModule : AbpModule
 {
 }

@@ -6,7 +6,7 @@ using Volo.Abp.Modularity;
 
 namespace Volo.Abp.PermissionManagement.OpenIddict;
 
-[DependsOn(typeof(AbpPermissionManagementDomainModule))]
+[DependsOn(typeof(AbpPermissionManagementDomainModule), typeof(Volo.Abp.OpenIddict.AbpOpenIddictDomainModule))]
 public class AbpPermissionManagementDomainOpenIddictModule : AbpModule
 {
 }

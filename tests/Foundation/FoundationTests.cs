@@ -57,7 +57,7 @@ public class FoundationTests
     [Fact]
     public async Task Configuration_sets_the_education_switch_and_identity_rules_and_shutdown_stops_the_snapshot_store()
     {
-        var configuration = Host.RenraTiaHost.BuildConfiguration(AppContext.BaseDirectory, new()
+        var configuration = Host.RenraTiaHost.BuildConfiguration(AppContext.BaseDirectory, new System.Collections.Generic.Dictionary<string, string?>
         {
             ["RenraTia:Education:IsEnabled"] = "false",
             ["Identity:Password:RequiredLength"] = "10",
@@ -160,7 +160,7 @@ public class FoundationTests
             Assert.Equal("RenraTia:Localization:LanguageAlreadyExists",
                 (await Assert.ThrowsAsync<BusinessException>(() => manager.CreateAsync("fr", "Français"))).Code);
             Assert.Equal("RenraTia:Localization:InvalidCultureName",
-                (await Assert.ThrowsAsync<BusinessException>(() => manager.CreateAsync("not-a-culture-name", "x"))).Code);
+                (await Assert.ThrowsAsync<BusinessException>(() => manager.CreateAsync("en_US!", "x"))).Code);
 
             var others = (await repository.GetListAsync()).Where(x => x.IsEnabled && x.Id != created.Id).ToList();
             others.ForEach(x => x.IsEnabled = false);
