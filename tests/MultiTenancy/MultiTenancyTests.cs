@@ -13,6 +13,7 @@ using RenraTia.TextbookInfo;
 using Volo.Abp;
 using Volo.Abp.Data;
 using Volo.Abp.Domain.Repositories;
+using Volo.Abp.Security.Encryption;
 using Volo.Abp.TenantManagement;
 using Xunit;
 
@@ -84,7 +85,7 @@ public class MultiTenancyTests
 
         // A password that no longer decrypts (pass phrase changed) is a business error, not a string.
         var foreign = new TenantDatabase(Guid.NewGuid(), tenantId, "localhost", 5432, name, "postgres",
-            Convert.ToBase64String(new byte[32]), null, TenantDatabaseStatus.Pending);
+            _fixture.Get<IStringEncryptionService>().Encrypt("secret", passPhrase: "rotated"), null, TenantDatabaseStatus.Pending);
         Assert.Equal("RenraTia:040014", await Code(() => Task.FromResult(manager.BuildConnectionString(foreign))));
 
         // A tenant owning a platform domain keeps its database name, server and record.
