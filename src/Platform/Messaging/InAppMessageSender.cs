@@ -53,16 +53,16 @@ public class InAppMessageSender : IMessageSender, ITransientDependency
             receiverUserId = parsedUserId;
         }
 
-        // A missing subject falls back to a fixed title; the target type is always All and the
-        // notice is never pinned.
+        // A missing subject falls back to a fixed title; a parsed user id targets that user, anyone
+        // else gets a notice for all, and the notice is never pinned.
         var notice = new SysNotice(
             _guidGenerator.Create(),
             context.Subject ?? "系统消息",
             context.Content,
             NoticeType.System,
             isTop: false,
-            receiverUserId: receiverUserId,
-            targetType: NoticeTargetType.All);
+            targetUserId: receiverUserId,
+            targetType: receiverUserId.HasValue ? NoticeTargetType.User : NoticeTargetType.All);
 
         // Publishing before the insert means the notice is stored already published, stamped with
         // the clock's current time.

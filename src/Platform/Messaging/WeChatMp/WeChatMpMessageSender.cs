@@ -5,6 +5,7 @@
  * minimal data object. Sending goes through WeChatMpClient.SendTemplateAsync, and a result with a
  * non-zero errcode becomes a BusinessException.
  */
+using System;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Configuration;
