@@ -1,6 +1,6 @@
 /*
  * Stand-in for Volo.Abp.Caching: the typed distributed cache IDistributedCache<TCacheItem> /
- * IDistributedCache<TCacheItem, TKey> over Microsoft's IDistributedCache, which the module
+ * IDistributedCache<TCacheItem, TKey> over Microsoft's IDistributedCache, which AbpCachingModule
  * registers as MemoryDistributedCache. Items are stored as JSON under "<item type>:<key>".
  */
 using System;
@@ -8,8 +8,6 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Caching.Distributed;
-using Microsoft.Extensions.DependencyInjection;
-using Volo.Abp.Modularity;
 
 namespace Volo.Abp.Caching;
 
@@ -60,15 +58,5 @@ public class DistributedCache<TCacheItem> : DistributedCache<TCacheItem, string>
 {
     public DistributedCache(IDistributedCache cache) : base(cache)
     {
-    }
-}
-
-public class AbpCachingModule : AbpModule
-{
-    public override void ConfigureServices(ServiceConfigurationContext context)
-    {
-        context.Services.AddDistributedMemoryCache();
-        context.Services.AddSingleton(typeof(IDistributedCache<>), typeof(DistributedCache<>));
-        context.Services.AddSingleton(typeof(IDistributedCache<,>), typeof(DistributedCache<,>));
     }
 }

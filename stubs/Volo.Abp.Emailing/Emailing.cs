@@ -1,16 +1,11 @@
 /*
- * Stand-in for Volo.Abp.Emailing's contracts: the module, IEmailSender, the SMTP configuration
+ * Stand-in for Volo.Abp.Emailing's contracts: IEmailSender, the SMTP configuration
  * (ISmtpEmailSenderConfiguration) and the Abp.Mailing.* setting names.
  */
 using System.Threading.Tasks;
-using Volo.Abp.Modularity;
 
 namespace Volo.Abp.Emailing
 {
-    public class AbpEmailingModule : AbpModule
-    {
-    }
-
     public interface IEmailSender
     {
         Task SendAsync(string to, string? subject, string? body, bool isBodyHtml = true);
