@@ -188,8 +188,8 @@ public class MultiTenancyTests
     public async Task Publish_record_counts_finishes_and_goes_stale_and_watermarks_and_grants_are_kept()
     {
         var started = DateTime.UtcNow;
-        Assert.Throws<ArgumentException>(() => new ContentPublishRecord(Guid.NewGuid(), "B1", started, ContentPublishScopeType.All, "1"));
-        Assert.Throws<ArgumentException>(() => new ContentPublishRecord(Guid.NewGuid(), "B1", started, ContentPublishScopeType.Subject, " "));
+        Assert.Throws<ArgumentException>(() => new ContentPublishRecord(Guid.NewGuid(), "B1", started, ContentPublishScopeType.All, "1", 1));
+        Assert.Throws<ArgumentException>(() => new ContentPublishRecord(Guid.NewGuid(), "B1", started, ContentPublishScopeType.Subject, " ", 1));
         var record = new ContentPublishRecord(Guid.NewGuid(), "B1", started, ContentPublishScopeType.Textbook, " 12 ", -3);
         Assert.Equal(("12", 0, ContentPublishStatus.Running), (record.ScopeValue, record.Total, record.Status));
 
