@@ -1,6 +1,7 @@
 /*
  * Stand-in for Volo.Abp.Data's seeding: a DataSeedContext and a seeder that runs every registered
- * IDataSeedContributor, in registration order, for that context in its own scope.
+ * IDataSeedContributor, in registration order, for that context in its own scope and unit of work
+ * (the real seeder's SeedAsync is a [UnitOfWork] method, so contributors find a current one).
  */
 using System;
 using System.Collections.Generic;
@@ -8,6 +9,7 @@ using System.Threading.Tasks;
 using Microsoft.Extensions.DependencyInjection;
 using Volo.Abp.DependencyInjection;
 using Volo.Abp.MultiTenancy;
+using Volo.Abp.Uow;
 
 namespace Volo.Abp.Data;
 
@@ -63,6 +65,7 @@ public class DataSeeder : IDataSeeder, ITransientDependency
     public async Task SeedAsync(DataSeedContext context)
     {
         using var scope = _scopeFactory.CreateScope();
+        using var unitOfWork = scope.ServiceProvider.GetRequiredService<IUnitOfWorkManager>().Begin();
         using (scope.ServiceProvider.GetRequiredService<ICurrentTenant>().Change(context.TenantId))
         {
             foreach (var type in _options.Value.Contributors)
@@ -71,5 +74,7 @@ public class DataSeeder : IDataSeeder, ITransientDependency
                 await contributor.SeedAsync(context);
             }
         }
+
+        await unitOfWork.CompleteAsync();
     }
 }
