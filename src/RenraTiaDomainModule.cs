@@ -10,6 +10,7 @@
 using System;
 using System.Linq;
 using Microsoft.AspNetCore.Identity;
+using RenraTia.Data;
 using RenraTia.Localization;
 using RenraTia.MultiTenancy;
 using Microsoft.Extensions.Configuration;
@@ -21,6 +22,7 @@ using Volo.Abp.BackgroundJobs;
 using Volo.Abp.Caching;
 using Volo.Abp.FeatureManagement;
 using Volo.Abp.Authorization.Permissions;
+using Volo.Abp.Data;
 using Volo.Abp.Emailing;
 using Volo.Abp.Guids;
 using Volo.Abp.Identity;
@@ -129,6 +131,13 @@ public class RenraTiaDomainModule : AbpModule
         // Replace drops the existing ILanguageProvider registration, so the language list now
         // comes from DbLanguageProvider, created anew on each resolution.
         context.Services.Replace(ServiceDescriptor.Transient<ILanguageProvider, DbLanguageProvider>());
+        // The demo seed adds its users to the tenant's static roles and hangs its campus under the
+        // default unit tree, so it runs after every other seed contributor.
+        PostConfigure<AbpDataSeedOptions>(options =>
+        {
+            options.Contributors.Remove(typeof(DemoDataSeedContributor));
+            options.Contributors.Add(typeof(DemoDataSeedContributor));
+        });
     }
 
     public override void OnApplicationInitialization(ApplicationInitializationContext context)
