@@ -14,7 +14,7 @@ namespace RenraTia.Platform
         EveryNMinutes = 2,
         DailyAt = 3,
         WeeklyAt = 4,
-        MonthlyAt = 5
+        MonthlyOnDay = 5
     }
 
     public interface IDataScopeResolver
