@@ -1,8 +1,9 @@
 /*
- * Stands in for Volo.Abp.BlobStoring's BlobContainerNameAttribute: names the blob container a
- * marker class stands for.
+ * Stand-in for Volo.Abp.BlobStoring's container name attribute: names the blob container that a
+ * container marker type stands for; without it the type's full name is the container name.
  */
 using System;
+using System.Reflection;
 
 namespace Volo.Abp.BlobStoring;
 
@@ -13,6 +14,11 @@ public class BlobContainerNameAttribute : Attribute
 
     public BlobContainerNameAttribute(string name)
     {
-        Name = name;
+        Name = Check.NotNullOrWhiteSpace(name, nameof(name));
     }
+
+    public static string GetContainerName<T>() => GetContainerName(typeof(T));
+
+    public static string GetContainerName(Type type) =>
+        type.GetCustomAttribute<BlobContainerNameAttribute>(true)?.Name ?? type.FullName!;
 }
