@@ -18,6 +18,9 @@ using RenraTia.Platform.Reporting;
 using RenraTia.Platform.SavedViews;
 using Volo.Abp;
 using Volo.Abp.Domain.Repositories;
+using Volo.Abp.Identity;
+using Volo.Abp.SettingManagement;
+using Volo.Abp.Users;
 using Xunit;
 
 namespace RenraTia.Tests.Platform;
@@ -112,6 +115,54 @@ public class PlatformTests
         Assert.Equal("mine", Names(new DataScopeInfo { UserId = me, Scope = DataScopeType.Self, DepartmentIds = new[] { deptA } }));
     }
 
+    [Fact]
+    public async Task Data_scope_resolves_from_the_users_row_and_units()
+    {
+        var tenantId = Guid.NewGuid();
+        using var tenant = _fixture.Tenant(tenantId);
+        var units = _fixture.Get<IRepository<OrganizationUnit, Guid>>();
+        var unitManager = _fixture.Get<OrganizationUnitManager>();
+        async Task<OrganizationUnit> Unit(string name, Guid? parentId)
+        {
+            var unit = new OrganizationUnit(Guid.NewGuid(), name, parentId, tenantId);
+            await unitManager.CreateAsync(unit);
+            return await units.InsertAsync(unit, autoSave: true);
+        }
+
+        var root = await Unit("总部", null);
+        var teaching = await Unit("教学部", root.Id);
+        var group = await Unit("一组", teaching.Id);
+        var other = await Unit("分校", null);
+        var user = await _fixture.Get<IIdentityUserRepository>().InsertAsync(new IdentityUser(Guid.NewGuid(), "scope.user", "scope@x.com", tenantId), autoSave: true);
+        await _fixture.Get<IdentityUserManager>().AddToOrganizationUnitAsync(user.Id, teaching.Id);
+
+        var resolver = _fixture.Get<IDataScopeResolver>();
+        var scopes = _fixture.Get<IRepository<UserDataScope, Guid>>();
+        var currentUser = (CurrentUser)_fixture.Get<ICurrentUser>();
+        var anonymous = await resolver.ResolveAsync();
+        Assert.Equal((DataScopeType.Self, (Guid?)null), (anonymous.Scope, anonymous.UserId));
+
+        using (currentUser.Change(user.Id, user.UserName, tenantId))
+        {
+            Assert.True((await resolver.ResolveAsync()).IsAll);
+
+            var row = await scopes.InsertAsync(new UserDataScope(Guid.NewGuid(), user.Id, DataScopeType.Department), autoSave: true);
+            Assert.Equal(new[] { teaching.Id, group.Id }.OrderBy(x => x), (await resolver.ResolveAsync()).DepartmentIds.OrderBy(x => x));
+
+            row.DepartmentId = root.Id;
+            await scopes.UpdateAsync(row, autoSave: true);
+            var department = await resolver.ResolveAsync();
+            Assert.Equal(new[] { root.Id, teaching.Id, group.Id }.OrderBy(x => x), department.DepartmentIds.OrderBy(x => x));
+            Assert.DoesNotContain(other.Id, department.DepartmentIds);
+
+            row.Scope = DataScopeType.Custom;
+            await scopes.UpdateAsync(row, autoSave: true);
+            var custom = await resolver.ResolveAsync();
+            Assert.Equal((DataScopeType.Custom, user.Id), (custom.Scope, custom.UserId!.Value));
+            Assert.Equal(new[] { root.Id }, custom.DepartmentIds);
+        }
+    }
+
     // ---- positions ----
 
     [Fact]
@@ -187,6 +238,57 @@ public class PlatformTests
 
         Assert.False(new AiOptions { Provider = "custom" }.IsConfigured);
         Assert.Null(AiProviders.Find("unknown"));
+    }
+
+    [Fact]
+    public async Task Ai_settings_store_keeps_the_whole_saved_options()
+    {
+        var store = _fixture.Get<AiSettingsStore>();
+        try
+        {
+            Assert.Null(await store.FindStoredAsync());
+            await store.SaveAsync(new AiOptions { Provider = "qwen", ApiKey = null, FallbackModels = "qwen-max" });
+            var effective = await store.GetEffectiveAsync();
+            Assert.Equal(("qwen", (string?)null, "qwen-max"), (effective.Provider, effective.ApiKey, effective.FallbackModels));
+            Assert.Equal("https://dashscope.aliyuncs.com/compatible-mode/v1", effective.GetEffectiveBaseUrl());
+
+            await _fixture.Get<ISettingManager>().SetGlobalAsync(AiSettingNames.OptionsJson, "{not json");
+            Assert.Null(await store.FindStoredAsync());
+        }
+        finally
+        {
+            await store.SaveAsync(null);
+        }
+
+        Assert.Null(await store.FindStoredAsync());
+        Assert.Equal(store.GetConfigurationOptions().Provider, (await store.GetEffectiveAsync()).Provider);
+    }
+
+    // ---- maintenance ----
+
+    [Fact]
+    public async Task Maintenance_mode_is_saved_and_read_back()
+    {
+        var store = _fixture.Get<MaintenanceSettingsStore>();
+        Assert.False((await store.GetAsync()).Enabled);
+        var state = new MaintenanceState { Enabled = true, Message = "升级中", ExpectedEnd = "22:00", AllowedIps = null };
+        try
+        {
+            await store.SaveAsync(state, "ops");
+            Assert.Equal("ops", state.UpdatedBy);
+            Assert.NotNull(state.UpdatedAt);
+            var read = await store.GetAsync();
+            Assert.Equal((true, "升级中", "22:00", ""), (read.Enabled, read.Message, read.ExpectedEnd, read.AllowedIps));
+
+            await _fixture.Get<ISettingManager>().SetGlobalAsync(MaintenanceSettingsStore.EnabledKey, "TRUE");
+            Assert.True((await store.GetAsync()).Enabled);
+        }
+        finally
+        {
+            await store.SaveAsync(new MaintenanceState(), "ops");
+        }
+
+        Assert.False((await store.GetAsync()).Enabled);
     }
 
     [Fact]
