@@ -163,6 +163,29 @@ public class PlatformTests
         }
     }
 
+    // ---- notices ----
+
+    [Fact]
+    public void Notice_targets_publish_and_revoke()
+    {
+        var userId = Guid.NewGuid();
+        var notice = new SysNotice(Guid.NewGuid(), "停课通知", "明天停课", NoticeType.Notice, false, userId, NoticeTargetType.User);
+        Assert.Equal((NoticeTargetType.User, (Guid?)userId), (notice.TargetType, notice.TargetUserId));
+
+        notice.Update("停课通知", "明天停课", NoticeType.System, true, userId, NoticeTargetType.Role, " teacher ");
+        Assert.Equal((NoticeTargetType.Role, (Guid?)null, "teacher"), (notice.TargetType, notice.TargetUserId, notice.TargetKey));
+        notice.Update("停课通知", "明天停课", NoticeType.System, true, userId, (NoticeTargetType)99, "x");
+        Assert.Equal((NoticeTargetType.All, (Guid?)null, (string?)null), (notice.TargetType, notice.TargetUserId, notice.TargetKey));
+        Assert.ThrowsAny<ArgumentException>(() => notice.Update("t", "c", NoticeType.Notice, false, null, NoticeTargetType.User));
+        Assert.ThrowsAny<ArgumentException>(() => notice.Update("t", "c", NoticeType.Notice, false, null, NoticeTargetType.OrganizationUnit, " "));
+
+        var now = DateTime.UtcNow;
+        notice.Publish(now);
+        Assert.Equal((true, (DateTime?)now), (notice.IsPublished, notice.PublishTime));
+        notice.Revoke();
+        Assert.Equal((false, (DateTime?)null), (notice.IsPublished, notice.PublishTime));
+    }
+
     // ---- positions ----
 
     [Fact]
