@@ -1,9 +1,16 @@
 /*
- * Status codes for subscription orders and invoices, plus invoice title and type options. Every
- * value starts at 1, so 0 is never a defined member.
+ * Status codes for subscriptions, subscription orders and invoices, plus invoice title and type
+ * options and the invoice text engines. Every value starts at 1, so 0 is never a defined member.
  */
 namespace RenraTia.Platform.Saas
 {
+    /// <summary>Subscription state: active, or cancelled until changed or renewed.</summary>
+    public enum SubscriptionStatus
+    {
+        Active = 1,
+        Cancelled = 2
+    }
+
     public enum SubscriptionOrderStatus
     {
         Pending = 1,
@@ -31,5 +38,12 @@ namespace RenraTia.Platform.Saas
     {
         VatNormal = 1,
         VatSpecial = 2
+    }
+
+    /// <summary>Invoice text engine (setting RenraTia.Invoice.Ocr.Engine: "pdf-text" or the OCR gateway).</summary>
+    public enum InvoiceOcrEngineKind
+    {
+        PdfText = 1,
+        Gateway = 2
     }
 }
