@@ -68,7 +68,7 @@ public class TenantEdition : FullAuditedAggregateRoot<Guid>
         int trialDays = 0,
         string? description = null,
         bool isActive = true,
-        int sort = 0)
+        int displayOrder = 0)
         : base(id)
     {
         SetCode(code);
@@ -78,7 +78,7 @@ public class TenantEdition : FullAuditedAggregateRoot<Guid>
         MonthlyPrice = monthlyPrice;
         TrialDays = trialDays;
         IsActive = isActive;
-        Sort = sort;
+        Sort = displayOrder;
     }
 
     public TenantEdition Update(
