@@ -157,7 +157,7 @@ public class InvoiceFieldParser : ITransientDependency
         fields.InvoiceDate ??= NormalizeDate(MatchGroup(text, @"开票日期\s*:?\s*(\d{4}\s*[年\-/]\s*\d{1,2}\s*[月\-/]\s*\d{1,2}\s*日?)"));
         // Digit groups may be separated by spaces, which are removed; for example, "12345 67890
         // 12345 67890" becomes 20 digits.
-        fields.CheckCode ??= MatchGroup(text, @"校验码\s*:?\s*([\d\s]{20,60})")?.Replace(" ", string.Empty);
+        fields.CheckCode ??= MatchGroup(text, @"校验码\s*:?\s*([\d ]{20,60})")?.Replace(" ", string.Empty);
 
         // —— 购买方 / 销售方：按标签出现顺序，第 1 个是购买方，第 2 个是销售方 ——
         var hits = CollectLabels(text);
@@ -398,7 +398,7 @@ public class InvoiceFieldParser : ITransientDependency
             return null;
         }
 
-        var match = Regex.Match(value, @"(\d{4})\s*[年\-/\.]\s*(\d{1,2})\s*[月\-/\.]\s*(\d{1,2})");
+        var match = Regex.Match(value, @"([1-9]\d{3})\s*[年\-/\.]\s*(\d{1,2})\s*[月\-/\.]\s*(\d{1,2})");
         if (!match.Success
             || !int.TryParse(match.Groups[1].Value, out var year)
             || !int.TryParse(match.Groups[2].Value, out var month)
