@@ -8,10 +8,14 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Configuration;
+using RenraTia.AppFileDescriptors;
+using RenraTia.Education;
+using RenraTia.Platform;
 using RenraTia.Platform.Saas;
 using RenraTia.Payments;
 using Volo.Abp;
 using Volo.Abp.Domain.Repositories;
+using Volo.Abp.Identity;
 using Volo.Abp.Timing;
 using Xunit;
 
@@ -58,6 +62,41 @@ public class SaasTests
         var error = Assert.Throws<BusinessException>(() => With("null").Get());
         Assert.Equal("RenraTia:Payments:GatewayNotConfigured", error.Code);
         Assert.Contains("MockWeChat", (string)error.Data["registered"]!);
+    }
+
+    [Fact]
+    public async Task Gateways_MockSignsAmountDueInH5OrScanLink_RefusesJsApi_NullRefuses_QueriesAnswerNotPay()
+    {
+        var clock = _fixture.Get<IClock>();
+        var order = new EnrollmentOrder(Guid.NewGuid(), null, "E001", Guid.NewGuid(), "学员", null, 0m, default, clock.Now.AddHours(2), null, null);
+        order.AddItem(new EnrollmentOrderItem(Guid.NewGuid(), order.Id, Guid.NewGuid(), "班级", Guid.NewGuid(), "课程", CourseBillingType.ClassByCount, 10, 100m));
+        order.AddPayment(Guid.NewGuid(), 250.5m, default, null, null, "op", clock.Now, null);
+        var gateways = _fixture.Get<IEnumerable<IPaymentGateway>>().ToList();
+        var mock = gateways.OfType<MockWeChatPaymentGateway>().Single();
+        var from = new DateTimeOffset(clock.Now).ToUnixTimeSeconds();
+
+        var native = await mock.CreateAsync(order, PaymentScene.WeChatNative);
+        var h5 = await mock.CreateAsync(order, PaymentScene.WeChatH5);
+
+        var to = new DateTimeOffset(clock.Now).ToUnixTimeSeconds();
+        var query = System.Web.HttpUtility.ParseQueryString(new Uri(native.CodeUrl!).Query);
+        Assert.StartsWith("weixin://wxpay/mock/E001?", native.CodeUrl);
+        Assert.Equal(MockWeChatPaymentGateway.ComputeSign(MockWeChatPaymentGateway.DevSecret, "E001", 749.50m, long.Parse(query["t"]!)), query["s"]);
+        Assert.Null(native.PayUrl);
+        Assert.Equal(("MockWeChat", order.ExpireTime), (native.Provider, native.ExpireTime!.Value));
+        Assert.Equal(h5.CodeUrl, h5.PayUrl);
+        Assert.Contains(Enumerable.Range(0, (int)(to - from) + 1), i =>
+            h5.PayUrl == "https://pay.mockwechat.example/h5/E001?s=" + MockWeChatPaymentGateway.ComputeSign(MockWeChatPaymentGateway.DevSecret, "E001", 749.5m, from + i));
+        Assert.Equal("RenraTia:Payments:SceneNotSupported", await CodeOf(() => mock.CreateAsync(order, PaymentScene.WeChatJsApi)));
+
+        var none = gateways.OfType<NullPaymentGateway>().Single();
+        Assert.Equal("RenraTia:Payments:GatewayNotConfigured", CodeOf(() => { none.CreateAsync(order, PaymentScene.WeChatNative); }));
+        foreach (var gateway in gateways)
+        {
+            var result = await gateway.QueryAsync("E001");
+            Assert.Equal((PaymentTradeState.NotPay, null, (decimal?)null), (result.State, result.ExternalTransactionId, result.PaidAmount));
+            await gateway.CloseAsync("E001");
+        }
     }
 
     [Fact]
@@ -329,5 +368,89 @@ public class SaasTests
 
         var cancelled = New().Cancel("不买了");
         Assert.Equal("RenraTia:Saas:OrderNotPayable", CodeOf(() => cancelled.MarkPaid(299m, null, null, start)));
+    }
+
+    private async Task<TenantSubscription> SubscribeAsync(Guid tenantId, TenantEdition edition, DateTime start, DateTime? end)
+    {
+        using (_fixture.Tenant(tenantId))
+        {
+            return await _fixture.Get<IRepository<TenantSubscription, Guid>>().InsertAsync(
+                new TenantSubscription(Guid.NewGuid(), tenantId, edition.Id, start, end), true);
+        }
+    }
+
+    private async Task<IdentityUser> UserAsync(Guid tenantId)
+    {
+        using (_fixture.Tenant(tenantId))
+        {
+            var name = "u" + Guid.NewGuid().ToString("N")[..10];
+            return await _fixture.Get<IRepository<IdentityUser, Guid>>().InsertAsync(
+                new IdentityUser(Guid.NewGuid(), name, name + "@example.com", tenantId), true);
+        }
+    }
+
+    private async Task<TenantSubscription> ReloadAsync(TenantSubscription subscription) =>
+        (await _fixture.Get<ITenantBillingManager>().FindSubscriptionAsync(subscription.TenantId!.Value))!;
+
+    [Fact]
+    public async Task ExpiryScan_DowngradesLapsed_RemindsAtMarksOnce_FailsWithoutFallback()
+    {
+        var scanner = _fixture.Get<ISubscriptionExpiryScanner>();
+        var notices = _fixture.Get<IRepository<SysNotice, Guid>>();
+        var now = _fixture.Get<IClock>().Now;
+        var paid = await EditionAsync(299m);
+        var fallback = await EditionAsync(0m);
+        var lapsed = await SubscribeAsync(Guid.NewGuid(), paid, now.AddDays(-40), now.AddDays(-1));
+        var expiring = await SubscribeAsync(Guid.NewGuid(), paid, now.AddDays(-20), now.AddDays(2.5));
+        var receiver = await UserAsync(expiring.TenantId!.Value);
+        await UserAsync(lapsed.TenantId!.Value);
+
+        var first = await scanner.ScanAsync("missing-" + Guid.NewGuid().ToString("N")[..8], new[] { 3, 3 });
+
+        Assert.Contains(first.Notes, x => x.StartsWith(lapsed.TenantId.Value.ToString("N")));
+        Assert.Equal(paid.Id, (await ReloadAsync(lapsed)).EditionId);
+        Assert.True(first.Reminded >= 1);
+        Assert.Equal(3, (await ReloadAsync(expiring)).LastReminderDays);
+        Assert.Single(await notices.GetListAsync(x => x.TargetUserId == receiver.Id));
+
+        var second = await scanner.ScanAsync(fallback.Code, new[] { 3 });
+
+        var downgraded = await ReloadAsync(lapsed);
+        Assert.Equal((fallback.Id, (DateTime?)null, SubscriptionStatus.Active), (downgraded.EditionId, downgraded.EndTime, downgraded.Status));
+        Assert.NotNull(downgraded.DowngradedAt);
+        Assert.True(second.Downgraded >= 1);
+        Assert.Single(await notices.GetListAsync(x => x.TargetUserId == receiver.Id));
+    }
+
+    [Fact]
+    public async Task Quota_SnapshotAndChecksAgainstEditionCaps_NoSubscriptionUnlimited()
+    {
+        var quota = _fixture.Get<ITenantQuotaService>();
+        var now = _fixture.Get<IClock>().Now;
+        var tenantId = Guid.NewGuid();
+        await SubscribeAsync(tenantId, await EditionAsync(10m, maxUsers: 1, maxStorageMb: 1), now.AddDays(-30), now.AddDays(-1));
+        await UserAsync(tenantId);
+
+        using (_fixture.Tenant(tenantId))
+        {
+            await _fixture.Get<IRepository<AppFileDescriptor, Guid>>().InsertAsync(
+                new AppFileDescriptor(Guid.NewGuid(), "a.pdf", "application/pdf", size: 1024 * 1024 - 10), true);
+
+            var snapshot = await quota.GetSnapshotAsync(null);
+            Assert.Equal((tenantId, 1, 1, 1024L * 1024 - 10, 0, true), (snapshot.TenantId!.Value, snapshot.MaxUsers, snapshot.CurrentUsers, snapshot.CurrentStorageBytes, snapshot.RemainingDays!.Value, snapshot.IsExpired));
+            Assert.Equal("RenraTia:Saas:UserQuotaExceeded", await CodeOf(() => quota.EnsureCanAddUserAsync()));
+            await quota.EnsureStorageAvailableAsync(10);
+            Assert.Equal("RenraTia:Saas:StorageQuotaExceeded", await CodeOf(() => quota.EnsureStorageAvailableAsync(11)));
+            await quota.EnsureCanAddTextbookAsync();
+        }
+
+        var other = Guid.NewGuid();
+        await UserAsync(other);
+        await UserAsync(other);
+        using (_fixture.Tenant(other))
+        {
+            Assert.False((await quota.GetSnapshotAsync(null)).HasEdition);
+            await quota.EnsureCanAddUserAsync();
+        }
     }
 }
