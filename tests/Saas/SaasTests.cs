@@ -405,9 +405,11 @@ public class SaasTests
         var receiver = await UserAsync(expiring.TenantId!.Value);
         await UserAsync(lapsed.TenantId!.Value);
 
-        var first = await scanner.ScanAsync("missing-" + Guid.NewGuid().ToString("N")[..8], new[] { 3, 3 });
+        var missing = "missing-" + Guid.NewGuid().ToString("N")[..8];
+        var first = await scanner.ScanAsync(missing, new[] { 3, 3 });
 
-        Assert.Contains(first.Notes, x => x.StartsWith(lapsed.TenantId.Value.ToString("N")));
+        Assert.True(first.Failed >= 1);
+        Assert.Contains(first.Notes, x => x.Contains(missing));
         Assert.Equal(paid.Id, (await ReloadAsync(lapsed)).EditionId);
         Assert.True(first.Reminded >= 1);
         Assert.Equal(3, (await ReloadAsync(expiring)).LastReminderDays);
