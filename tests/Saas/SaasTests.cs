@@ -8,9 +8,13 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Configuration;
+using RenraTia.AppFileDescriptors;
+using RenraTia.Platform;
 using RenraTia.Platform.Saas;
+using RenraTia.Payments;
 using Volo.Abp;
 using Volo.Abp.Domain.Repositories;
+using Volo.Abp.Identity;
 using Volo.Abp.Timing;
 using Xunit;
 
@@ -23,7 +27,161 @@ public class SaasTests
 
     public SaasTests(RenraTiaFixture fixture) => _fixture = fixture;
 
+    private static async Task<string> CodeOf(Func<Task> action) =>
+        (await Assert.ThrowsAsync<BusinessException>(action)).Code!;
+
     private static string CodeOf(Action action) => Assert.Throws<BusinessException>(action).Code!;
+
+    /// <summary>An edition of its own (editions are not tenant-scoped), so tests don't share caps.</summary>
+    private async Task<TenantEdition> EditionAsync(decimal price, int maxUsers = 0, int maxStorageMb = 0, bool isActive = true)
+    {
+        var code = "t" + Guid.NewGuid().ToString("N")[..12];
+        return await _fixture.Get<IRepository<TenantEdition, Guid>>().InsertAsync(
+            new TenantEdition(Guid.NewGuid(), code, "Edition " + code, maxUsers, maxStorageMb, 2, 3, price, 0, null, isActive), true);
+    }
+
+    private async Task<TenantSubscriptionOrder> PaidOrderAsync(Guid tenantId, TenantEdition edition, int months = 1)
+    {
+        var billing = _fixture.Get<ITenantBillingManager>();
+        var order = await billing.CreateOrderAsync(tenantId, edition.Id, months);
+        return await billing.ConfirmPaymentAsync(order, order.Amount, "transfer", null);
+    }
+
+    [Fact]
+    public async Task CreateOrder_FixesAmountAndPeriod_NumberFromNumberingService()
+    {
+        var tenantId = Guid.NewGuid();
+        var edition = await EditionAsync(33.335m);
+        var before = _fixture.Get<IClock>().Now;
+
+        var order = await _fixture.Get<ITenantBillingManager>().CreateOrderAsync(tenantId, edition.Id, 3, "note");
+
+        Assert.Equal(SubscriptionOrderStatus.Pending, order.Status);
+        Assert.Equal(tenantId, order.TenantId);
+        Assert.Equal(100.01m, order.Amount);
+        Assert.StartsWith("LN", order.OrderNo);
+        Assert.True(order.PeriodStart >= before);
+        Assert.Equal(order.PeriodStart.AddMonths(3), order.PeriodEnd);
+        using (_fixture.Tenant(tenantId))
+        {
+            Assert.NotNull(await _fixture.Get<IRepository<TenantSubscriptionOrder, Guid>>().FindAsync(order.Id));
+        }
+    }
+
+    [Fact]
+    public async Task CreateOrder_RefusesHostUnknownInactiveFreeEditionsAndBadMonths()
+    {
+        var billing = _fixture.Get<ITenantBillingManager>();
+        var tenantId = Guid.NewGuid();
+        var paid = await EditionAsync(10m);
+        var inactive = await EditionAsync(10m, isActive: false);
+        var free = await EditionAsync(0m);
+
+        Assert.Equal("RenraTia:Saas:TenantNotFound", await CodeOf(() => billing.CreateOrderAsync(Guid.Empty, paid.Id, 1)));
+        Assert.Equal("RenraTia:Saas:EditionNotFound", await CodeOf(() => billing.CreateOrderAsync(tenantId, Guid.NewGuid(), 1)));
+        Assert.Equal("RenraTia:Saas:EditionInactive", await CodeOf(() => billing.CreateOrderAsync(tenantId, inactive.Id, 1)));
+        Assert.Equal("RenraTia:Saas:FreeEditionNoOrder", await CodeOf(() => billing.CreateOrderAsync(tenantId, free.Id, 1)));
+        Assert.Equal("RenraTia:Saas:InvalidOrderMonths", await CodeOf(() => billing.CreateOrderAsync(tenantId, paid.Id, 0)));
+        Assert.Equal("RenraTia:Saas:InvalidOrderMonths", await CodeOf(() => billing.CreateOrderAsync(tenantId, paid.Id, 61)));
+    }
+
+    [Fact]
+    public async Task ConfirmPayment_CreatesThenRenewsFromCurrentEnd_Idempotent_FoundAcrossTenantFilter()
+    {
+        var billing = _fixture.Get<ITenantBillingManager>();
+        var tenantId = Guid.NewGuid();
+        var pro = await EditionAsync(299m);
+        var enterprise = await EditionAsync(999m);
+
+        var first = await billing.CreateOrderAsync(tenantId, pro.Id, 1);
+        await billing.ConfirmPaymentAsync(first, 299m, "transfer", "EXT-1");
+        await billing.ConfirmPaymentAsync(first, 299m, "transfer", "EXT-1");
+
+        // Read from another tenant: the tenant filter is lifted.
+        TenantSubscription? subscription;
+        using (_fixture.Tenant(Guid.NewGuid()))
+        {
+            subscription = await billing.FindSubscriptionAsync(tenantId);
+        }
+        Assert.NotNull(subscription);
+        Assert.True(first.IsPaid);
+        Assert.Equal((pro.Id, first.PeriodStart, first.PeriodEnd, false), (subscription!.EditionId, subscription.StartTime, subscription.EndTime!.Value, subscription.IsTrial));
+
+        var second = await billing.CreateOrderAsync(tenantId, enterprise.Id, 2);
+        Assert.Equal(first.PeriodEnd, second.PeriodStart);
+        await billing.ConfirmPaymentAsync(second, 1998m, null, null);
+
+        var renewed = await billing.FindSubscriptionAsync(tenantId);
+        Assert.Equal(subscription.Id, renewed!.Id);
+        Assert.Equal((enterprise.Id, first.PeriodEnd.AddMonths(2)), (renewed.EditionId, renewed.EndTime!.Value));
+        Assert.Contains(second.OrderNo, renewed.Remark);
+        using (_fixture.Tenant(tenantId))
+        {
+            Assert.Single(await _fixture.Get<IRepository<TenantSubscription, Guid>>().GetListAsync());
+        }
+    }
+
+    private static InvoiceApplyModel Apply(params Guid[] orderIds) =>
+        new() { Title = "某某教育科技有限公司", TaxNo = "91310000MA1K4ABC2X", OrderIds = orderIds.ToList() };
+
+    [Fact]
+    public async Task InvoiceRequest_ForOwnPaidOrders_HoldsThemUntilRejected()
+    {
+        var invoices = _fixture.Get<IInvoiceManager>();
+        var requests = _fixture.Get<IRepository<InvoiceRequest, Guid>>();
+        var tenantId = Guid.NewGuid();
+        var edition = await EditionAsync(100m);
+        var a = await PaidOrderAsync(tenantId, edition);
+        var b = await PaidOrderAsync(tenantId, edition, 2);
+
+        var request = await invoices.CreateRequestAsync(tenantId, Apply(b.Id, a.Id, a.Id));
+
+        Assert.Equal((InvoiceStatus.Submitted, 300m, 2, tenantId), (request.Status, request.Amount, request.OrderCount, request.TenantId!.Value));
+        Assert.Equal(new[] { a.OrderNo, b.OrderNo }, request.GetOrderNoList());
+        Assert.Contains(a.OrderNo.ToLowerInvariant(), await invoices.GetOccupiedOrderNosAsync(tenantId));
+        Assert.Equal("RenraTia:Invoice:OrderAlreadyInvoiced", await CodeOf(() => invoices.CreateRequestAsync(tenantId, Apply(a.Id))));
+
+        using (_fixture.Tenant(tenantId))
+        {
+            await requests.UpdateAsync(request.Reject("抬头有误", DateTime.UtcNow), true);
+        }
+        Assert.Empty(await invoices.GetOccupiedOrderNosAsync(tenantId));
+        Assert.Equal(InvoiceStatus.Submitted, (await invoices.CreateRequestAsync(tenantId, Apply(a.Id))).Status);
+    }
+
+    [Fact]
+    public async Task InvoiceRequest_RefusesHostMissingForeignUnpaidAndZeroOrders_AndBadTitles()
+    {
+        var invoices = _fixture.Get<IInvoiceManager>();
+        var billing = _fixture.Get<ITenantBillingManager>();
+        var tenantId = Guid.NewGuid();
+        var edition = await EditionAsync(100m);
+        var paid = await PaidOrderAsync(tenantId, edition);
+        var foreign = await PaidOrderAsync(Guid.NewGuid(), edition);
+        var pending = await billing.CreateOrderAsync(tenantId, edition.Id, 1);
+        var zero = await billing.ConfirmPaymentAsync(await billing.CreateOrderAsync(tenantId, edition.Id, 1), 0m, null, null);
+
+        Assert.Equal("RenraTia:Invoice:HostCannotInvoice", await CodeOf(() => invoices.CreateRequestAsync(Guid.Empty, Apply(paid.Id))));
+        Assert.Equal("RenraTia:Invoice:OrderRequired", await CodeOf(() => invoices.CreateRequestAsync(tenantId, Apply())));
+        Assert.Equal("RenraTia:Invoice:TooManyOrders", await CodeOf(() => invoices.CreateRequestAsync(tenantId,
+            Apply(Enumerable.Range(0, 51).Select(_ => Guid.NewGuid()).ToArray()))));
+        Assert.Equal("RenraTia:Invoice:OrderNotFound", await CodeOf(() => invoices.CreateRequestAsync(tenantId, Apply(paid.Id, Guid.NewGuid()))));
+        Assert.Equal("RenraTia:Invoice:OrderNotOwned", await CodeOf(() => invoices.CreateRequestAsync(tenantId, Apply(paid.Id, foreign.Id))));
+        Assert.Equal("RenraTia:Invoice:OrderNotPaid", await CodeOf(() => invoices.CreateRequestAsync(tenantId, Apply(paid.Id, pending.Id))));
+        Assert.Equal("RenraTia:Invoice:AmountRequired", await CodeOf(() => invoices.CreateRequestAsync(tenantId, Apply(zero.Id))));
+
+        var noTaxNo = Apply(paid.Id);
+        noTaxNo.TaxNo = " ";
+        Assert.Equal("RenraTia:Invoice:TaxNoRequired", await CodeOf(() => invoices.CreateRequestAsync(tenantId, noTaxNo)));
+        var special = Apply(paid.Id);
+        special.InvoiceType = InvoiceType.VatSpecial;
+        special.BankName = "某银行";
+        Assert.Equal("RenraTia:Invoice:SpecialInvoiceProfileRequired", await CodeOf(() => invoices.CreateRequestAsync(tenantId, special)));
+        special.TitleType = InvoiceTitleType.Personal;
+        special.InvoiceType = InvoiceType.VatNormal;
+        special.TaxNo = null;
+        Assert.NotNull(await invoices.CreateRequestAsync(tenantId, special));
+    }
 
     [Fact]
     public void InvoiceRequest_ReviewStateMachine()
@@ -158,5 +316,59 @@ public class SaasTests
 
         var cancelled = New().Cancel("不买了");
         Assert.Equal("RenraTia:Saas:OrderNotPayable", CodeOf(() => cancelled.MarkPaid(299m, null, null, start)));
+    }
+
+    private async Task<TenantSubscription> SubscribeAsync(Guid tenantId, TenantEdition edition, DateTime start, DateTime? end)
+    {
+        using (_fixture.Tenant(tenantId))
+        {
+            return await _fixture.Get<IRepository<TenantSubscription, Guid>>().InsertAsync(
+                new TenantSubscription(Guid.NewGuid(), tenantId, edition.Id, start, end), true);
+        }
+    }
+
+    private async Task<IdentityUser> UserAsync(Guid tenantId)
+    {
+        using (_fixture.Tenant(tenantId))
+        {
+            var name = "u" + Guid.NewGuid().ToString("N")[..10];
+            return await _fixture.Get<IRepository<IdentityUser, Guid>>().InsertAsync(
+                new IdentityUser(Guid.NewGuid(), name, name + "@example.com", tenantId), true);
+        }
+    }
+
+    private async Task<TenantSubscription> ReloadAsync(TenantSubscription subscription) =>
+        (await _fixture.Get<ITenantBillingManager>().FindSubscriptionAsync(subscription.TenantId!.Value))!;
+
+    [Fact]
+    public async Task Quota_SnapshotAndChecksAgainstEditionCaps_NoSubscriptionUnlimited()
+    {
+        var quota = _fixture.Get<ITenantQuotaService>();
+        var now = _fixture.Get<IClock>().Now;
+        var tenantId = Guid.NewGuid();
+        await SubscribeAsync(tenantId, await EditionAsync(10m, maxUsers: 1, maxStorageMb: 1), now.AddDays(-30), now.AddDays(-1));
+        await UserAsync(tenantId);
+
+        using (_fixture.Tenant(tenantId))
+        {
+            await _fixture.Get<IRepository<AppFileDescriptor, Guid>>().InsertAsync(
+                new AppFileDescriptor(Guid.NewGuid(), "a.pdf", "application/pdf", size: 1024 * 1024 - 10), true);
+
+            var snapshot = await quota.GetSnapshotAsync(null);
+            Assert.Equal((tenantId, 1, 1, 1024L * 1024 - 10, 0, true), (snapshot.TenantId!.Value, snapshot.MaxUsers, snapshot.CurrentUsers, snapshot.CurrentStorageBytes, snapshot.RemainingDays!.Value, snapshot.IsExpired));
+            Assert.Equal("RenraTia:Saas:UserQuotaExceeded", await CodeOf(() => quota.EnsureCanAddUserAsync()));
+            await quota.EnsureStorageAvailableAsync(10);
+            Assert.Equal("RenraTia:Saas:StorageQuotaExceeded", await CodeOf(() => quota.EnsureStorageAvailableAsync(11)));
+            await quota.EnsureCanAddTextbookAsync();
+        }
+
+        var other = Guid.NewGuid();
+        await UserAsync(other);
+        await UserAsync(other);
+        using (_fixture.Tenant(other))
+        {
+            Assert.False((await quota.GetSnapshotAsync(null)).HasEdition);
+            await quota.EnsureCanAddUserAsync();
+        }
     }
 }
