@@ -9,6 +9,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Configuration;
 using RenraTia.AppFileDescriptors;
+using RenraTia.Education;
 using RenraTia.Platform;
 using RenraTia.Platform.Saas;
 using RenraTia.Payments;
@@ -45,6 +46,57 @@ public class SaasTests
         var billing = _fixture.Get<ITenantBillingManager>();
         var order = await billing.CreateOrderAsync(tenantId, edition.Id, months);
         return await billing.ConfirmPaymentAsync(order, order.Amount, "transfer", null);
+    }
+
+    [Fact]
+    public async Task GatewaySelector_UsesConfiguredProvider_MockWhenBlank_RefusesUnknown()
+    {
+        Assert.Equal("MockWeChat", _fixture.Get<PaymentGatewaySelector>().Get().Provider);
+
+        var gateways = _fixture.Get<IEnumerable<IPaymentGateway>>();
+        PaymentGatewaySelector With(string provider) => new(
+            new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?> { [PaymentGatewaySelector.ProviderConfigKey] = provider }).Build(),
+            gateways);
+        Assert.IsType<NullPaymentGateway>(With("Null").Get());
+        Assert.IsType<MockWeChatPaymentGateway>(With(" ").Get());
+        var error = Assert.Throws<BusinessException>(() => With("null").Get());
+        Assert.Equal("RenraTia:Payments:GatewayNotConfigured", error.Code);
+        Assert.Contains("MockWeChat", (string)error.Data["registered"]!);
+    }
+
+    [Fact]
+    public async Task Gateways_MockSignsAmountDueInH5OrScanLink_RefusesJsApi_NullRefuses_QueriesAnswerNotPay()
+    {
+        var clock = _fixture.Get<IClock>();
+        var order = new EnrollmentOrder(Guid.NewGuid(), null, "E001", Guid.NewGuid(), "学员", null, 0m, default, clock.Now.AddHours(2), null, null);
+        order.AddItem(new EnrollmentOrderItem(Guid.NewGuid(), order.Id, Guid.NewGuid(), "班级", Guid.NewGuid(), "课程", CourseBillingType.ClassByCount, 10, 100m));
+        order.AddPayment(Guid.NewGuid(), 250.5m, default, null, null, "op", clock.Now, null);
+        var gateways = _fixture.Get<IEnumerable<IPaymentGateway>>().ToList();
+        var mock = gateways.OfType<MockWeChatPaymentGateway>().Single();
+        var from = new DateTimeOffset(clock.Now).ToUnixTimeSeconds();
+
+        var native = await mock.CreateAsync(order, PaymentScene.WeChatNative);
+        var h5 = await mock.CreateAsync(order, PaymentScene.WeChatH5);
+
+        var to = new DateTimeOffset(clock.Now).ToUnixTimeSeconds();
+        var query = System.Web.HttpUtility.ParseQueryString(new Uri(native.CodeUrl!).Query);
+        Assert.StartsWith("weixin://wxpay/mock/E001?", native.CodeUrl);
+        Assert.Equal(MockWeChatPaymentGateway.ComputeSign(MockWeChatPaymentGateway.DevSecret, "E001", 749.50m, long.Parse(query["t"]!)), query["s"]);
+        Assert.Null(native.PayUrl);
+        Assert.Equal(("MockWeChat", order.ExpireTime), (native.Provider, native.ExpireTime!.Value));
+        Assert.Equal(h5.CodeUrl, h5.PayUrl);
+        Assert.Contains(Enumerable.Range(0, (int)(to - from) + 1), i =>
+            h5.PayUrl == "https://pay.mockwechat.example/h5/E001?s=" + MockWeChatPaymentGateway.ComputeSign(MockWeChatPaymentGateway.DevSecret, "E001", 749.5m, from + i));
+        Assert.Equal("RenraTia:Payments:SceneNotSupported", await CodeOf(() => mock.CreateAsync(order, PaymentScene.WeChatJsApi)));
+
+        var none = gateways.OfType<NullPaymentGateway>().Single();
+        Assert.Equal("RenraTia:Payments:GatewayNotConfigured", CodeOf(() => { none.CreateAsync(order, PaymentScene.WeChatNative); }));
+        foreach (var gateway in gateways)
+        {
+            var result = await gateway.QueryAsync("E001");
+            Assert.Equal((PaymentTradeState.NotPay, null, (decimal?)null), (result.State, result.ExternalTransactionId, result.PaidAmount));
+            await gateway.CloseAsync("E001");
+        }
     }
 
     [Fact]
