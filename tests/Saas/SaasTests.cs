@@ -392,6 +392,38 @@ public class SaasTests
     private async Task<TenantSubscription> ReloadAsync(TenantSubscription subscription) =>
         (await _fixture.Get<ITenantBillingManager>().FindSubscriptionAsync(subscription.TenantId!.Value))!;
 
+    [Fact(Skip = "Needs the platform seed's Subscription.* in-app templates (issue 9): remove this Skip when PlatformDataSeedContributor joins the build")]
+    public async Task ExpiryScan_DowngradesLapsed_RemindsAtMarksOnce_FailsWithoutFallback()
+    {
+        var scanner = _fixture.Get<ISubscriptionExpiryScanner>();
+        var notices = _fixture.Get<IRepository<SysNotice, Guid>>();
+        var now = _fixture.Get<IClock>().Now;
+        var paid = await EditionAsync(299m);
+        var fallback = await EditionAsync(0m);
+        var lapsed = await SubscribeAsync(Guid.NewGuid(), paid, now.AddDays(-40), now.AddDays(-1));
+        var expiring = await SubscribeAsync(Guid.NewGuid(), paid, now.AddDays(-20), now.AddDays(2.5));
+        var receiver = await UserAsync(expiring.TenantId!.Value);
+        await UserAsync(lapsed.TenantId!.Value);
+
+        var missing = "missing-" + Guid.NewGuid().ToString("N")[..8];
+        var first = await scanner.ScanAsync(missing, new[] { 3, 3 });
+
+        Assert.True(first.Failed >= 1);
+        Assert.Contains(first.Notes, x => x.Contains(missing));
+        Assert.Equal(paid.Id, (await ReloadAsync(lapsed)).EditionId);
+        Assert.True(first.Reminded >= 1, first.ToString());
+        Assert.Equal(3, (await ReloadAsync(expiring)).LastReminderDays);
+        Assert.Single(await notices.GetListAsync(x => x.TargetUserId == receiver.Id));
+
+        var second = await scanner.ScanAsync(fallback.Code, new[] { 3 });
+
+        var downgraded = await ReloadAsync(lapsed);
+        Assert.Equal((fallback.Id, (DateTime?)null, SubscriptionStatus.Active), (downgraded.EditionId, downgraded.EndTime, downgraded.Status));
+        Assert.NotNull(downgraded.DowngradedAt);
+        Assert.True(second.Downgraded >= 1);
+        Assert.Single(await notices.GetListAsync(x => x.TargetUserId == receiver.Id));
+    }
+
     [Fact]
     public async Task Quota_SnapshotAndChecksAgainstEditionCaps_NoSubscriptionUnlimited()
     {
