@@ -7,18 +7,24 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using Microsoft.Extensions.Options;
+using RenraTia.Localization;
 using RenraTia.Platform;
 using RenraTia.Platform.Ai;
 using RenraTia.Platform.Importing;
 using RenraTia.Platform.Logging;
 using RenraTia.Platform.Maintenance;
+using RenraTia.Platform.Messaging;
 using RenraTia.Platform.Monitoring;
 using RenraTia.Platform.OpenApi;
 using RenraTia.Platform.Reporting;
+using RenraTia.Platform.Saas;
 using RenraTia.Platform.SavedViews;
 using Volo.Abp;
+using Volo.Abp.Data;
 using Volo.Abp.Domain.Repositories;
 using Volo.Abp.Identity;
+using Volo.Abp.Localization;
 using Volo.Abp.SettingManagement;
 using Volo.Abp.Users;
 using Xunit;
@@ -33,6 +39,80 @@ public class PlatformTests
     public PlatformTests(RenraTiaFixture fixture)
     {
         _fixture = fixture;
+    }
+
+    // ---- platform seed ----
+
+    private static readonly string[] SeedTemplateCodes =
+    {
+        "Account.Welcome", "Account.VerifyCode", "System.Alert", "Monitor.MetricAlert", "Notice.Broadcast",
+        "Education.BalanceAlert", "Education.LessonReview", "Subscription.Expiring", "Subscription.Expired",
+        "Subscription.MonthlyBill", "Invoice.Issued", "Invoice.Rejected", "Export.Completed", "Review.Submitted",
+        "Review.Approved", "Review.Rejected", "Enrollment.PaymentSucceeded", "Enrollment.RefundSucceeded"
+    };
+
+    private async Task<long[]> CountHostRowsAsync() => new long[]
+    {
+        await _fixture.Get<IRepository<Position, Guid>>().GetCountAsync(),
+        await _fixture.Get<IRepository<MessageTemplate, Guid>>().CountAsync(x => SeedTemplateCodes.Contains(x.Code)),
+        await _fixture.Get<IRepository<AppLanguage, Guid>>().CountAsync(x => Cultures.Contains(x.CultureName)),
+        await _fixture.Get<IRepository<ScheduledJob, Guid>>().GetCountAsync(),
+        await _fixture.Get<IRepository<SysNotice, Guid>>().CountAsync(x => x.Title == "欢迎使用 RenraTia"),
+        await _fixture.Get<IRepository<MetricAlertRule, Guid>>().GetCountAsync(),
+        await _fixture.Get<IRepository<TenantEdition, Guid>>().GetCountAsync()
+    };
+
+    private List<string> Cultures =>
+        _fixture.Get<IOptions<AbpLocalizationOptions>>().Value.Languages.Select(x => x.CultureName).ToList();
+
+    [Fact]
+    public async Task Platform_seed_fills_the_host_once()
+    {
+        var before = await CountHostRowsAsync();
+        Assert.Equal(new long[] { 4, 18, Cultures.Count, 15, 1, 1, 3 }, before);
+
+        var jobs = await _fixture.Get<IRepository<ScheduledJob, Guid>>().GetListAsync();
+        Assert.All(jobs, job => Assert.NotNull(job.NextRunTime));
+        var outbox = jobs.Single(x => x.JobKey == "message-outbox-scan");
+        Assert.InRange(outbox.NextRunTime!.Value - outbox.CreationTime, TimeSpan.Zero, TimeSpan.FromMinutes(1));
+        Assert.Equal(new TimeSpan(9, 0, 0), jobs.Single(x => x.JobKey == "subscription-monthly-bill").NextRunTime!.Value.TimeOfDay);
+
+        var templates = await _fixture.Get<IRepository<MessageTemplate, Guid>>().GetListAsync();
+        Assert.Equal("Email,WeCom", templates.Single(x => x.Code == "Monitor.MetricAlert").SecondaryChannels);
+        Assert.Equal("InApp", templates.Single(x => x.Code == "Education.LessonReview").SecondaryChannels);
+        Assert.Equal(MessageChannel.WeCom, templates.Single(x => x.Code == "System.Alert").Channel);
+        Assert.Single(await _fixture.Get<IRepository<SysNotice, Guid>>().GetListAsync(x => x.Title == "欢迎使用 RenraTia" && x.IsPublished && x.IsTop));
+        Assert.Equal(MetricAlertKind.CpuPercent, (await _fixture.Get<IRepository<MetricAlertRule, Guid>>().GetListAsync()).Single().MetricKind);
+        var editions = (await _fixture.Get<IRepository<TenantEdition, Guid>>().GetListAsync()).OrderBy(x => x.Sort).ToList();
+        Assert.Equal(new[] { "free", "pro", "enterprise" }, editions.Select(x => x.Code));
+        Assert.Equal(new[] { 1, 2, 3 }, editions.Select(x => x.Sort));
+
+        await _fixture.Get<IDataSeeder>().SeedAsync(new DataSeedContext());
+        Assert.Equal(before, await CountHostRowsAsync());
+    }
+
+    [Fact]
+    public async Task Platform_seed_gives_a_tenant_positions_and_templates_and_backfills_blank_channels()
+    {
+        var tenantId = Guid.NewGuid();
+        var jobs = await _fixture.Get<IRepository<ScheduledJob, Guid>>().GetCountAsync();
+        using (_fixture.Tenant(tenantId))
+        {
+            var templates = _fixture.Get<IRepository<MessageTemplate, Guid>>();
+            await templates.InsertAsync(new MessageTemplate(Guid.NewGuid(), "Monitor.MetricAlert", "告警", MessageChannel.InApp, "x"), autoSave: true);
+            await templates.InsertAsync(new MessageTemplate(Guid.NewGuid(), "Education.BalanceAlert", "余额", MessageChannel.Sms, "x", secondaryChannels: "Email"), autoSave: true);
+
+            await _fixture.Get<PlatformDataSeedContributor>().SeedAsync(new DataSeedContext(tenantId));
+            await _fixture.Get<PlatformDataSeedContributor>().SeedAsync(new DataSeedContext(tenantId));
+
+            Assert.Equal(4L, await _fixture.Get<IRepository<Position, Guid>>().GetCountAsync());
+            var list = await templates.GetListAsync();
+            Assert.Equal(SeedTemplateCodes.OrderBy(x => x), list.Select(x => x.Code).OrderBy(x => x));
+            Assert.Equal("Email,WeCom", list.Single(x => x.Code == "Monitor.MetricAlert").SecondaryChannels);
+            Assert.Equal("Email", list.Single(x => x.Code == "Education.BalanceAlert").SecondaryChannels);
+        }
+
+        Assert.Equal(jobs, await _fixture.Get<IRepository<ScheduledJob, Guid>>().GetCountAsync());
     }
 
     // ---- cron ----

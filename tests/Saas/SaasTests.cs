@@ -392,7 +392,7 @@ public class SaasTests
     private async Task<TenantSubscription> ReloadAsync(TenantSubscription subscription) =>
         (await _fixture.Get<ITenantBillingManager>().FindSubscriptionAsync(subscription.TenantId!.Value))!;
 
-    [Fact(Skip = "Needs the platform seed's Subscription.* in-app templates (issue 9): remove this Skip when PlatformDataSeedContributor joins the build")]
+    [Fact]
     public async Task ExpiryScan_DowngradesLapsed_RemindsAtMarksOnce_FailsWithoutFallback()
     {
         var scanner = _fixture.Get<ISubscriptionExpiryScanner>();
