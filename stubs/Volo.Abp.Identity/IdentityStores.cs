@@ -66,33 +66,11 @@ public class IdentityUserStore :
         return IdentityResult.Success;
     }
 
-    public virtual async Task<IdentityResult> UpdateAsync(IdentityUser user, CancellationToken cancellationToken)
-    {
-        try
-        {
-            await UserRepository.UpdateAsync(user, autoSave: true, cancellationToken);
-        }
-        catch (AbpDbConcurrencyException)
-        {
-            return IdentityResult.Failed(ErrorDescriber.ConcurrencyFailure());
-        }
+    public virtual Task<IdentityResult> UpdateAsync(IdentityUser user, CancellationToken cancellationToken) =>
+        IdentityStoreSave.RunAsync(() => UserRepository.UpdateAsync(user, autoSave: true, cancellationToken), ErrorDescriber);
 
-        return IdentityResult.Success;
-    }
-
-    public virtual async Task<IdentityResult> DeleteAsync(IdentityUser user, CancellationToken cancellationToken)
-    {
-        try
-        {
-            await UserRepository.DeleteAsync(user, autoSave: true, cancellationToken);
-        }
-        catch (AbpDbConcurrencyException)
-        {
-            return IdentityResult.Failed(ErrorDescriber.ConcurrencyFailure());
-        }
-
-        return IdentityResult.Success;
-    }
+    public virtual Task<IdentityResult> DeleteAsync(IdentityUser user, CancellationToken cancellationToken) =>
+        IdentityStoreSave.RunAsync(() => UserRepository.DeleteAsync(user, autoSave: true, cancellationToken), ErrorDescriber);
 
     public virtual async Task<IdentityUser?> FindByIdAsync(string userId, CancellationToken cancellationToken) =>
         Guid.TryParse(userId, out var id) ? await UserRepository.FindAsync(id, cancellationToken: cancellationToken) : null;
@@ -267,33 +245,11 @@ public class IdentityRoleStore : IRoleStore<IdentityRole>, IQueryableRoleStore<I
         return IdentityResult.Success;
     }
 
-    public virtual async Task<IdentityResult> UpdateAsync(IdentityRole role, CancellationToken cancellationToken)
-    {
-        try
-        {
-            await RoleRepository.UpdateAsync(role, autoSave: true, cancellationToken);
-        }
-        catch (AbpDbConcurrencyException)
-        {
-            return IdentityResult.Failed(ErrorDescriber.ConcurrencyFailure());
-        }
+    public virtual Task<IdentityResult> UpdateAsync(IdentityRole role, CancellationToken cancellationToken) =>
+        IdentityStoreSave.RunAsync(() => RoleRepository.UpdateAsync(role, autoSave: true, cancellationToken), ErrorDescriber);
 
-        return IdentityResult.Success;
-    }
-
-    public virtual async Task<IdentityResult> DeleteAsync(IdentityRole role, CancellationToken cancellationToken)
-    {
-        try
-        {
-            await RoleRepository.DeleteAsync(role, autoSave: true, cancellationToken);
-        }
-        catch (AbpDbConcurrencyException)
-        {
-            return IdentityResult.Failed(ErrorDescriber.ConcurrencyFailure());
-        }
-
-        return IdentityResult.Success;
-    }
+    public virtual Task<IdentityResult> DeleteAsync(IdentityRole role, CancellationToken cancellationToken) =>
+        IdentityStoreSave.RunAsync(() => RoleRepository.DeleteAsync(role, autoSave: true, cancellationToken), ErrorDescriber);
 
     public virtual Task<string> GetRoleIdAsync(IdentityRole role, CancellationToken cancellationToken) =>
         Task.FromResult(role.Id.ToString());
@@ -324,5 +280,23 @@ public class IdentityRoleStore : IRoleStore<IdentityRole>, IQueryableRoleStore<I
 
     public virtual void Dispose()
     {
+    }
+}
+
+/// <summary>Runs a store write; a stale concurrency stamp becomes Identity's ConcurrencyFailure.</summary>
+internal static class IdentityStoreSave
+{
+    public static async Task<IdentityResult> RunAsync(Func<Task> save, IdentityErrorDescriber errorDescriber)
+    {
+        try
+        {
+            await save();
+        }
+        catch (AbpDbConcurrencyException)
+        {
+            return IdentityResult.Failed(errorDescriber.ConcurrencyFailure());
+        }
+
+        return IdentityResult.Success;
     }
 }
