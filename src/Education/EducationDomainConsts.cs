@@ -20,7 +20,7 @@ public enum CourseBillingType
     SessionPackage = ClassByCount,
     MonthlyWithSessions = OneOnOneByCount,
     Amount = StoredValue,
-    ByHour = ClassByHours
+    ByHour = ClassByCount
 }
 
 public enum EnrollmentStatus

@@ -200,7 +200,8 @@ public class EnrollmentRefundManager : DomainService
             computedSessions,
             reason,
             operatorId,
-            operatorName, null);
+            operatorName,
+            null);
     }
 
     /// <summary>退款审批通过后执行：标记已退款、写消费日志、更新报名金额/次数、改写订单退款累计。</summary>

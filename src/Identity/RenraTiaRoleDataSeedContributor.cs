@@ -77,7 +77,7 @@ public class RenraTiaRoleDataSeedContributor : IDataSeedContributor, ITransientD
 
                 // The earlier return guarantees context.TenantId.HasValue is true here, so only
                 // the tenant-side permission sets are ever granted.
-                await GrantAsync(roleName, GetDefaultPermissions(roleName, context.TenantId.HasValue));
+                await GrantAsync(role.Name, GetDefaultPermissions(roleName, context.TenantId.HasValue));
             }
         }
     }

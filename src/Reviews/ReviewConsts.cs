@@ -1,6 +1,6 @@
 /*
  * The states of a review ticket and the kinds of action recorded on it. InReview is the name the
- * duplicate-ticket guard uses for the open state, Pending (DESIGN.md D4).
+ * duplicate-ticket guard uses for the open state, Pending.
  */
 namespace RenraTia.Reviews;
 

@@ -1,11 +1,12 @@
 /*
  * The in-memory database that stands in for the application's relational store: one table per
- * entity type, each row keeping the concurrency stamp it was last saved with. One instance per
- * application (a singleton).
+ * entity type, each row keeping the concurrency stamp and the fields it was last saved with. One
+ * instance per application (a singleton).
  */
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using Volo.Abp.DependencyInjection;
 
 namespace Volo.Abp.Domain.Repositories;
@@ -39,8 +40,28 @@ public class InMemoryDataStore : ISingletonDependency
 
     public class Row
     {
+        private static readonly MethodInfo CloneMethod =
+            typeof(object).GetMethod(nameof(MemberwiseClone), BindingFlags.Instance | BindingFlags.NonPublic)!;
+
+        private object _saved = default!;
+
         public object Entity { get; set; } = default!;
         public string? SavedStamp { get; set; }
+
+        /// <summary>Keeps a copy of the entity's fields as they are saved now.</summary>
+        public void Save() => _saved = CloneMethod.Invoke(Entity, null)!;
+
+        /// <summary>Puts the fields last saved back on the stored entity, as a refused save leaves a database row.</summary>
+        public void Restore()
+        {
+            for (var type = Entity.GetType(); type != null; type = type.BaseType)
+            {
+                foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    field.SetValue(Entity, field.GetValue(_saved));
+                }
+            }
+        }
     }
 
     public class Table

@@ -67,12 +67,13 @@ public class DemoDataSeedTests
             var guardian = Assert.Single(await _fixture.Get<IRepository<Guardian, Guid>>().GetListAsync());
             Assert.Equal((student.Id, users["demo.student"].Id), (guardian.StudentId, guardian.UserId!.Value));
             var course = Assert.Single(await _fixture.Get<IRepository<Course, Guid>>().GetListAsync());
-            Assert.Equal(CourseBillingType.ByHour, course.BillingType);
+            Assert.Equal((CourseBillingType.ByHour, 24), (course.BillingType, course.TotalSessions!.Value));
             var demoClass = Assert.Single(await _fixture.Get<IRepository<CourseClass, Guid>>().GetListAsync());
             Assert.Equal((course.Id, ClassStatus.Opening), (demoClass.CourseId, demoClass.Status));
             Assert.Equal(10, await _fixture.Get<IRepository<Lesson, Guid>>().CountAsync(x => x.ClassId == demoClass.Id));
             var enrollment = Assert.Single(await _fixture.Get<IRepository<ClassEnrollment, Guid>>().GetListAsync());
             Assert.Equal((student.Id, demoClass.Id, CourseBillingType.ByHour), (enrollment.StudentId, enrollment.ClassId, enrollment.BillingType));
+            Assert.Equal((24, 24), (enrollment.PurchasedSessions, enrollment.RemainingSessions));
         }
     }
 

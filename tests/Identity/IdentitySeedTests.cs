@@ -1,6 +1,7 @@
 /*
  * The identity seeders as the start runs them: the tenant static roles and their grants, the
- * default organisation-unit tree, and the host's OpenIddict scope and client applications.
+ * default organisation-unit tree, and the host's OpenIddict scope and client applications; a new
+ * user's password checked by the password settings.
  */
 using System;
 using System.Collections.Generic;
@@ -18,6 +19,7 @@ using Volo.Abp.Domain.Repositories;
 using Volo.Abp.Identity;
 using Volo.Abp.OpenIddict.Applications;
 using Volo.Abp.OpenIddict.Scopes;
+using Volo.Abp.SettingManagement;
 using Volo.Abp.TenantManagement;
 using Xunit;
 
@@ -57,19 +59,36 @@ public class IdentitySeedTests
     }
 
     [Fact]
-    public async Task Rerunning_the_seed_creates_no_second_role_even_for_a_name_in_other_letter_case()
+    public async Task Rerunning_the_seed_creates_no_second_role_even_for_a_name_in_other_letter_case_and_grants_to_it()
     {
         var tenantId = Guid.NewGuid();
         using (_fixture.Tenant(tenantId))
         {
             var roleManager = _fixture.Get<IdentityRoleManager>();
-            (await roleManager.CreateAsync(new IdentityRole(Guid.NewGuid(), "Instructor", tenantId))).CheckErrors();
+            (await roleManager.CreateAsync(new IdentityRole(Guid.NewGuid(), "Campus-Admin", tenantId))).CheckErrors();
 
             await _fixture.Get<IDataSeeder>().SeedAsync(new DataSeedContext(tenantId));
             await _fixture.Get<IDataSeeder>().SeedAsync(new DataSeedContext(tenantId));
 
             var names = (await _fixture.Get<IIdentityRoleRepository>().GetListAsync()).Select(x => x.Name).OrderBy(x => x);
-            Assert.Equal(new[] { "campus-admin", "Instructor", "student" }, names);
+            Assert.Equal(new[] { "Campus-Admin", "instructor", "student" }, names);
+            Assert.True(await _fixture.Get<IPermissionChecker>().IsGrantedAsync(Role("Campus-Admin"), "RenraTia.DataScopes"));
+        }
+    }
+
+    [Fact]
+    public async Task A_new_users_password_is_checked_by_the_tenants_password_settings()
+    {
+        var tenantId = Guid.NewGuid();
+        using (_fixture.Tenant(tenantId))
+        {
+            var userManager = _fixture.Get<IdentityUserManager>();
+            IdentityUser User(string name) => new(Guid.NewGuid(), name, name + "@x.test", tenantId);
+            (await userManager.CreateAsync(User("erin"), "abcdef")).CheckErrors();
+
+            await _fixture.Get<ISettingManager>().SetForTenantAsync(tenantId, "Abp.Identity.Password.RequireDigit", "True");
+            Assert.Equal("PasswordRequiresDigit", Assert.Single((await userManager.CreateAsync(User("frank"), "abcdef")).Errors).Code);
+            (await userManager.CreateAsync(User("grace"), "abcdef1")).CheckErrors();
         }
     }
 

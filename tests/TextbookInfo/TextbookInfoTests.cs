@@ -1,6 +1,7 @@
 /*
  * Textbook catalogue (issue 10): the managers' create and update with validation and the
- * concurrency stamp, and the repositories' filtered lists, counts, navigation and delete-all.
+ * concurrency stamp (a refused update leaves the row as saved), and the repositories' filtered
+ * lists, counts, navigation and delete-all.
  */
 using System;
 using System.Linq;
@@ -38,6 +39,21 @@ public class TextbookInfoTests
         Assert.Equal("代数", updated.Title);
         Assert.NotEqual(stamp, updated.ConcurrencyStamp);
         await Assert.ThrowsAsync<AbpDbConcurrencyException>(() => subjects.UpdateAsync(subject.Id, "几何", null, stamp));
+    }
+
+    [Fact]
+    public async Task A_refused_stale_update_leaves_the_row_as_saved_and_its_read_stamp_still_updates()
+    {
+        var manager = _fixture.Get<PublishingHouseManager>();
+        var house = await manager.CreateAsync("北师大社", 2);
+        var stamp = house.ConcurrencyStamp;
+        await manager.UpdateAsync(house.Id, "北师大出版社", 3, null, stamp);
+
+        await Assert.ThrowsAsync<AbpDbConcurrencyException>(() => manager.UpdateAsync(house.Id, "冲突", 9, null, stamp));
+
+        var read = await _fixture.Get<IPublishingHouseRepository>().GetAsync(house.Id);
+        Assert.Equal(("北师大出版社", 3), (read.Name, read.Sort));
+        Assert.Equal("再改", (await manager.UpdateAsync(house.Id, "再改", 4, null, read.ConcurrencyStamp)).Name);
     }
 
     [Fact]

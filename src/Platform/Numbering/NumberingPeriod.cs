@@ -1,6 +1,6 @@
 /*
  * The date segment of a business number: none, per day or per month. Never and Month are the
- * names some callers use for None and Monthly (DESIGN.md D2). Stored as a number in RulesJson.
+ * names some callers use for None and Monthly. Stored as a number in RulesJson.
  */
 namespace RenraTia.Platform.Numbering;
 
