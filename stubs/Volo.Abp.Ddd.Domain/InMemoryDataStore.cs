@@ -8,6 +8,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using Volo.Abp.DependencyInjection;
+using Volo.Abp.Domain.Entities;
 
 namespace Volo.Abp.Domain.Repositories;
 
@@ -46,7 +47,7 @@ public class InMemoryDataStore : ISingletonDependency
         private object _saved = default!;
 
         public object Entity { get; set; } = default!;
-        public string? SavedStamp { get; set; }
+        public string? SavedStamp => (_saved as IHasConcurrencyStamp)?.ConcurrencyStamp;
 
         /// <summary>Keeps a copy of the entity's fields as they are saved now.</summary>
         public void Save() => _saved = CloneMethod.Invoke(Entity, null)!;
