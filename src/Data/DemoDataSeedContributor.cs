@@ -462,8 +462,8 @@ public class DemoDataSeedContributor : IDataSeedContributor, ITransientDependenc
 
         var today = _clock.Now.Date;
         // For a Wednesday, DayOfWeek is 3, so the offset is -2 days and lands on that week's
-        // Monday.
-        var monday = today.AddDays(-(int)today.DayOfWeek + 1);
+        // Monday; a Sunday (0) goes back 6 days to the Monday before it.
+        var monday = today.AddDays(-(((int)today.DayOfWeek + 6) % 7));
 
         var slots = new List<(DateTime Date, TimeOnly Start, TimeOnly End)>();
         // Five weeks, from two weeks before to two weeks after the anchor week, each give a

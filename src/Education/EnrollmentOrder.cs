@@ -266,10 +266,10 @@ public class EnrollmentOrder : FullAuditedAggregateRoot<Guid>, IMultiTenant
 
         RefundedAmount = decimal.Round(RefundedAmount + normalized, 2, MidpointRounding.AwayFromZero);
         // In that case 200.00 brings the total to 300.00 and gives Refunded, while 50.00 gives
-        // PartiallyRefunded.
+        // PartiallyRefunded; a partly paid order stays PartiallyPaid, still owing the rest.
         Status = RefundedAmount >= PaidAmount
             ? EnrollmentOrderStatus.Refunded
-            : EnrollmentOrderStatus.PartiallyRefunded;
+            : Status == EnrollmentOrderStatus.PartiallyPaid ? Status : EnrollmentOrderStatus.PartiallyRefunded;
     }
 
     /// <summary>标记某明细已生成 ClassEnrollment（报名创建后回填）。</summary>

@@ -161,11 +161,18 @@ public class EnrollmentRefundManager : DomainService
                 {
                     throw new BusinessException("RenraTia:Education:RefundSessionsExceedRemaining").WithData("remaining", coursePool).WithData("sessions", sessions.Value);
                 }
-                // Each mapped enrollment contributes min(requested, its remaining) times its
-                // item's unit price. Example: remaining 6 and 2 at 50 and 80 with 4 requested
-                // gives 4×50 + 2×80 = 360.00.
+                // The requested sessions are priced as they are revoked, fullest enrollment first,
+                // each at its item's unit price. Example: remaining 6 and 2 at 50 and 80 with 7
+                // requested gives 6×50 + 1×80 = 380.00.
+                var unpriced = sessions.Value;
                 computedAmount = decimal.Round(sessionEnrollments.Where(e => itemByEnrollment.ContainsKey(e.Id))
-                    .Sum(e => Math.Min(sessions.Value, Math.Max(0, e.RemainingSessions)) * itemByEnrollment[e.Id].UnitPrice), 2, MidpointRounding.AwayFromZero);
+                    .OrderByDescending(e => e.RemainingSessions)
+                    .Sum(e =>
+                    {
+                        var taken = Math.Min(unpriced, Math.Max(0, e.RemainingSessions));
+                        unpriced -= taken;
+                        return taken * itemByEnrollment[e.Id].UnitPrice;
+                    }), 2, MidpointRounding.AwayFromZero);
                 computedSessions = sessions.Value;
                 break;
             }

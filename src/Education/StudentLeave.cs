@@ -77,7 +77,13 @@ public class StudentLeave : FullAuditedAggregateRoot<Guid>, IMultiTenant
         ClassName = Check.NotNullOrWhiteSpace(className, nameof(className),
             128);
         EnrollmentId = enrollmentId;
-        // Both ends are cut to the date, so any time of day passed in is dropped.
+        // Both ends are cut to the date, so any time of day passed in is dropped; the end may not
+        // come before the start.
+        if (toDate.Date < fromDate.Date)
+        {
+            throw new BusinessException("RenraTia:Education:LeaveRangeInvalid");
+        }
+
         FromDate = fromDate.Date;
         ToDate = toDate.Date;
         Reason = Check.NotNullOrWhiteSpace(reason, nameof(reason), 500);
@@ -91,6 +97,11 @@ public class StudentLeave : FullAuditedAggregateRoot<Guid>, IMultiTenant
     public void Update(DateTime fromDate, DateTime toDate, string reason)
     {
         EnsurePending("RenraTia:Education:LeaveNotPending");
+        if (toDate.Date < fromDate.Date)
+        {
+            throw new BusinessException("RenraTia:Education:LeaveRangeInvalid");
+        }
+
         FromDate = fromDate.Date;
         ToDate = toDate.Date;
         Reason = Check.NotNullOrWhiteSpace(reason, nameof(reason), 500);

@@ -144,7 +144,7 @@ public class TeacherPayRate : FullAuditedAggregateRoot<Guid>, IMultiTenant
 
     private void SetCourse(Guid? courseId, string? courseName)
     {
-        if (InstructorTitle != null && courseId.HasValue)
+        if (InstructorTitle != null && courseId.HasValue && courseId != Guid.Empty)
         {
             throw new BusinessException("RenraTia:Education:PayRateTitleMustBeGeneral");
         }

@@ -33,7 +33,8 @@ public class LanguageManager : DomainService
         NormalizeAndValidateCulture(cultureName);
         Check.NotNullOrWhiteSpace(displayName, nameof(displayName), maxLength: 128);
 
-        // The duplicate check compares the culture name exactly as passed, untrimmed.
+        // The duplicate check and the new language use the trimmed culture name.
+        cultureName = cultureName.Trim();
         if (await _languageRepository.AnyAsync(x => x.CultureName == cultureName))
         {
             throw new BusinessException("RenraTia:Localization:LanguageAlreadyExists");

@@ -11,6 +11,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 using Volo.Abp.Domain.Repositories;
 using Volo.Abp.Uow;
 
@@ -152,9 +153,13 @@ public static class LocalizationSnapshotStore
                     x => (IReadOnlyDictionary<string, string>)x.Value,
                     StringComparer.OrdinalIgnoreCase);
             }
-            catch
+            catch (Exception ex)
             {
                 // 后台运行期间由独立作用域安全加载；保存后会触发一次快速刷新。
+                // The failure is logged and the prior snapshot stays.
+                using var logScope = scopeFactory.CreateScope();
+                logScope.ServiceProvider.GetService<ILoggerFactory>()?
+                    .CreateLogger(typeof(LocalizationSnapshotStore)).LogWarning(ex, "Loading the localization texts failed.");
             }
         }
         finally

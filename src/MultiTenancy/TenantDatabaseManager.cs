@@ -8,6 +8,7 @@
  * that owns an IsPlatformDomain domain throws before anything is written.
  */
 using System;
+using System.Data.Common;
 using System.Globalization;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Configuration;
@@ -64,16 +65,16 @@ public class TenantDatabaseManager : DomainService
         Check.NotNull(database, nameof(database));
         // Example: Server "db1", Port 5432, DatabaseName "school_a", UserName "app" and a null
         // password give "Host=db1;Port=5432;Database=school_a;User ID=app;Password=;Timeout=15;…".
-        // InvariantCulture keeps the port free of culture-specific digit grouping.
-        return string.Format(
-            CultureInfo.InvariantCulture,
-            "Host={0};Port={1};Database={2};User ID={3};Password={4};" +
-            "Timeout=15;Command Timeout=60;Maximum Pool Size=10;Include Error Detail=true",
-            database.Server,
-            database.Port,
-            database.DatabaseName,
-            database.UserName,
-            plainPassword ?? string.Empty);
+        // InvariantCulture keeps the port free of culture-specific digit grouping; the builder
+        // quotes a value holding ';', '=' or quotes, so it stays one value.
+        return new DbConnectionStringBuilder
+        {
+            ["Host"] = database.Server,
+            ["Port"] = database.Port.ToString(CultureInfo.InvariantCulture),
+            ["Database"] = database.DatabaseName,
+            ["User ID"] = database.UserName,
+            ["Password"] = plainPassword ?? string.Empty
+        }.ConnectionString + ";Timeout=15;Command Timeout=60;Maximum Pool Size=10;Include Error Detail=true";
     }
 
     /// <summary>用档案上的加密密码组装连接串（无密码则密码段为空）。</summary>

@@ -67,7 +67,7 @@ public class MockWeChatPaymentGateway : IPaymentGateway, ITransientDependency
         };
         if (scene == PaymentScene.WeChatH5)
         {
-            result.CodeUrl = "https://pay.mockwechat.example/h5/" + order.OrderNo + "?s=" + sign;
+            result.CodeUrl = $"https://pay.mockwechat.example/h5/{order.OrderNo}?t={timestamp}&s={sign}";
             result.PayUrl = result.CodeUrl;
         }
         else

@@ -114,14 +114,14 @@ public class RenraTiaSettingDefinitionProvider : SettingDefinitionProvider
             isEncrypted: false,
             isInherited: true));
 
-        // Hidden from clients, like the URL and timeout entries around it.
+        // Hidden from clients, like the URL and timeout entries around it, and stored encrypted.
         context.Add(new SettingDefinition(
             name: "RenraTia.Invoice.Ocr.Gateway.ApiKey",
             defaultValue: "",
             displayName: LocalizableString.Create<RenraTiaResource>("Settings:InvoiceOcrGatewayApiKey"),
             description: null,
             isVisibleToClients: false,
-            isEncrypted: false,
+            isEncrypted: true,
             isInherited: true));
 
         // Seconds kept as the text "20". No minimum is enforced here, so a stored zero or negative

@@ -234,6 +234,13 @@ public class EducationTests
         Assert.Equal((6, EnrollmentStatus.Active), (enrollment.RemainingSessions, enrollment.Status));
         Assert.Equal((EnrollmentOrderStatus.PartiallyRefunded, 320m), (order.Status, order.RefundedAmount));
         await CodeAsync(E("RefundSessionsExceedRemaining"), () => Create(7, null));
+
+        // Over two course enrollments the requested sessions are priced as revoked, fullest first.
+        var other = await ClassAsync(CourseBillingType.ClassByCount, 50m, 2);
+        var two = await OrderAsync(tenantId, null, D(counted.Id, 10, null), D(other.Id, 2, null));
+        await ConfirmAsync(two, 900m);
+        await _fixture.Get<IRepository<EnrollmentOrder, Guid>>().UpdateAsync(two, true);
+        Assert.Equal(320m, (await refunds.CreateRefundAsync(tenantId, two.Id, EnrollmentRefundMode.Sessions, null, 4, "r", null, "op")).Amount);
     }
 
     [Fact]
@@ -451,6 +458,11 @@ public class EducationTests
         Assert.Equal(EnrollmentOrderStatus.PartiallyRefunded, order.Status);
         order.ApplyRefunded(200m);
         Assert.Equal(EnrollmentOrderStatus.Refunded, order.Status);
+        // A partial refund on a partly paid order leaves it partly paid and payable.
+        var partly = Order((CourseBillingType.StoredValue, 0, 300m));
+        Pay(partly, 100m);
+        partly.ApplyRefunded(50m);
+        Assert.Equal((EnrollmentOrderStatus.PartiallyPaid, false), (partly.Status, partly.IsFullyPaid));
 
         var enrollmentId = Guid.NewGuid();
         order.MarkItemEnrolled(order.Items[0].Id, enrollmentId);

@@ -17,6 +17,7 @@ using Volo.Abp.Domain.Repositories;
 using Volo.Abp.Guids;
 using Volo.Abp.Localization;
 using Microsoft.Extensions.DependencyInjection;
+using Volo.Abp.SettingManagement;
 using Volo.Abp.Settings;
 using Xunit;
 
@@ -94,6 +95,16 @@ public class FoundationTests
         Assert.True(definitions.Get("RenraTia.Invoice.Ocr.Engine").IsVisibleToClients);
         Assert.All(new[] { "RequireDigit", "RequireLowercase", "RequireUppercase", "RequireNonAlphanumeric" }, name =>
             Assert.Equal("False", definitions.Get("Abp.Identity.Password." + name).DefaultValue));
+    }
+
+    [Fact]
+    public async Task The_ocr_gateway_key_is_stored_encrypted_and_read_back_plain()
+    {
+        const string name = "RenraTia.Invoice.Ocr.Gateway.ApiKey";
+        var tenantId = Guid.NewGuid();
+        await _fixture.Get<ISettingManager>().SetForTenantAsync(tenantId, name, "key-123");
+        Assert.NotEqual("key-123", await _fixture.Get<ISettingStore>().GetOrNullAsync(name, SettingProviderNames.Tenant, tenantId.ToString()));
+        Assert.Equal("key-123", await _fixture.Get<ISettingManager>().GetOrNullForTenantAsync(tenantId, name));
     }
 
     [Fact]

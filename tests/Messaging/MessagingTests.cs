@@ -4,6 +4,7 @@
  * The providers are the loopback stand-in, which each test starts on free ports.
  */
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -58,6 +59,22 @@ public class MessagingTests
 
         public Task NotifyExportCompletedAsync(Guid? tenantId, Guid userId, RealtimeExportNotification notification) =>
             Task.CompletedTask;
+    }
+
+    /// <summary>An in-app sender that takes a while and counts its sends per receiver.</summary>
+    private class SlowSender : IMessageSender
+    {
+        public ConcurrentDictionary<string, int> Sends { get; } = new();
+
+        public MessageChannel Channel => MessageChannel.InApp;
+
+        public Task<bool> IsConfiguredAsync() => Task.FromResult(true);
+
+        public async Task SendAsync(MessageSendingContext context)
+        {
+            Sends.AddOrUpdate(context.Receiver!, 1, (_, count) => count + 1);
+            await Task.Delay(200);
+        }
     }
 
     private MessageOutboxProcessor ProcessorWith(RecordingNotifier notifier) =>
@@ -172,6 +189,10 @@ public class MessagingTests
             var failing = new MessageLog(Guid.NewGuid(), "Test.Scan", MessageChannel.InApp, Guid.NewGuid().ToString(), "s", "");
             failing.EnqueueForResend(now.AddSeconds(-1));
             logs.Add(await _fixture.Get<IRepository<MessageLog, Guid>>().InsertAsync(failing, autoSave: true));
+            // A log whose first delivery threw keeps no retry time; it is due once a minute has passed.
+            var stuck = new MessageLog(Guid.NewGuid(), "Test.Scan", MessageChannel.InApp, Guid.NewGuid().ToString(), "s", "stuck");
+            typeof(MessageLog).GetProperty(nameof(MessageLog.CreationTime))!.SetValue(stuck, now.AddMinutes(-2));
+            logs.Add(await _fixture.Get<IRepository<MessageLog, Guid>>().InsertAsync(stuck, autoSave: true));
         }
 
         var result = await ProcessorWith(notifier).ProcessPendingAsync();
@@ -182,7 +203,18 @@ public class MessagingTests
         {
             var failed = await _fixture.Get<IRepository<MessageLog, Guid>>().GetAsync(logs[2].Id);
             Assert.Equal((MessageSendStatus.Pending, 1), (failed.Status, failed.RetryCount));
+            Assert.Equal(MessageSendStatus.Success, (await _fixture.Get<IRepository<MessageLog, Guid>>().GetAsync(logs[3].Id)).Status);
         }
+
+        // Two scans close together: the second waits for the first batch, so nothing is sent twice.
+        var slow = new SlowSender();
+        var once = new MessageLog(Guid.NewGuid(), "Test.Scan", MessageChannel.InApp, Guid.NewGuid().ToString(), "s", "once");
+        once.EnqueueForResend(now.AddSeconds(-1));
+        await _fixture.Get<IRepository<MessageLog, Guid>>().InsertAsync(once, autoSave: true);
+        Task<MessageOutboxScanResult> Scan() => ActivatorUtilities.CreateInstance<MessageOutboxProcessor>(
+            _fixture.Services, notifier, (IEnumerable<IMessageSender>)new[] { slow }).ProcessPendingAsync();
+        await Task.WhenAll(Scan(), Scan());
+        Assert.Equal(1, slow.Sends[once.Receiver]);
     }
 
     [Fact]
@@ -366,6 +398,7 @@ public class MessagingTests
     {
         var store = _fixture.Get<WeChatMpSettingsStore>();
         var sender = Sender(MessageChannel.WeChatMp);
+        var configuration = _fixture.Get<IConfiguration>();
         try
         {
             Assert.False(await sender.IsConfiguredAsync());
@@ -386,12 +419,23 @@ public class MessagingTests
                 _fixture.Get<WeChatMpClient>().SendTemplateAsync(new WeChatMpOptions(), "openid", "tpl", "{not json"));
             Assert.Equal("RenraTia:WeChatMpInvalidData", invalid.Code);
 
+            // A stored block with a blank AppId sends with the appsettings credentials.
+            await store.SaveAsync(new WeChatMpOptions { DefaultUrl = "https://example.com" });
+            configuration["RenraTia:WeChatMp:AppId"] = "wx-conf";
+            configuration["RenraTia:WeChatMp:AppSecret"] = "conf-secret";
+            Assert.True(await sender.IsConfiguredAsync());
+            Assert.Equal("RenraTia:WeChatMpNoTemplate", (await Assert.ThrowsAsync<BusinessException>(() =>
+                sender.SendAsync(new MessageSendingContext { Receiver = "openid", Content = "plain", TemplateCode = "T" }))).Code);
+            configuration["RenraTia:WeChatMp:AppId"] = null;
+
             await store.SaveAsync(null);
             Assert.Null(await store.FindStoredAsync());
             Assert.False(await sender.IsConfiguredAsync());
         }
         finally
         {
+            configuration["RenraTia:WeChatMp:AppId"] = null;
+            configuration["RenraTia:WeChatMp:AppSecret"] = null;
             await store.SaveAsync(null);
         }
     }

@@ -53,6 +53,10 @@ public class MultiTenancyTests
         var updated = await manager.GetByTenantIdAsync(tenantId);
         Assert.Equal(("localhost", 6432), (updated.Server, updated.Port));
         Assert.Equal("postgres", manager.DecryptPassword(updated));
+        // A password holding connection-string delimiters stays one value.
+        await manager.UpdateAsync(tenantId, database.DatabaseName, plainPassword: "p;Pooling=false");
+        Assert.Equal("p;Pooling=false", PostgresConnectionStringParts.Parse(
+            manager.BuildConnectionString(await manager.GetByTenantIdAsync(tenantId))).Password);
 
         Assert.Equal(TenantDatabaseStatus.Provisioning, (await manager.MarkProvisioningAsync(tenantId)).Status);
         Assert.Equal(TenantDatabaseStatus.Failed, (await manager.MarkFailedAsync(tenantId, "Migrate", "boom")).Status);

@@ -85,8 +85,10 @@ public class SaasTests
         Assert.Null(native.PayUrl);
         Assert.Equal(("MockWeChat", order.ExpireTime), (native.Provider, native.ExpireTime!.Value));
         Assert.Equal(h5.CodeUrl, h5.PayUrl);
-        Assert.Contains(Enumerable.Range(0, (int)(to - from) + 1), i =>
-            h5.PayUrl == "https://pay.mockwechat.example/h5/E001?s=" + MockWeChatPaymentGateway.ComputeSign(MockWeChatPaymentGateway.DevSecret, "E001", 749.5m, from + i));
+        var h5Query = System.Web.HttpUtility.ParseQueryString(new Uri(h5.PayUrl!).Query);
+        Assert.StartsWith("https://pay.mockwechat.example/h5/E001?", h5.PayUrl);
+        Assert.InRange(long.Parse(h5Query["t"]!), from, to);
+        Assert.Equal(MockWeChatPaymentGateway.ComputeSign(MockWeChatPaymentGateway.DevSecret, "E001", 749.5m, long.Parse(h5Query["t"]!)), h5Query["s"]);
         Assert.Equal("RenraTia:Payments:SceneNotSupported", await CodeOf(() => mock.CreateAsync(order, PaymentScene.WeChatJsApi)));
 
         var none = gateways.OfType<NullPaymentGateway>().Single();
@@ -280,6 +282,9 @@ public class SaasTests
         Assert.Equal((282.08m, 16.92m, 299.00m, "贰佰玖拾玖圆整"), (fields.AmountWithoutTax!.Value, fields.TaxAmount!.Value, fields.TotalAmount!.Value, fields.TotalAmountInWords));
         Assert.Equal(6, fields.MatchedFieldCount());
         Assert.Empty(fields.Warnings);
+        // A blank buyer tax number stays blank instead of taking the seller's.
+        fields = parser.Parse(text.Replace("9131 0000 MA1K 4ABC 2X\r\n销售方信息 ", "\r\n"));
+        Assert.Equal((null, "91110108MA00XYZ12Q"), (fields.BuyerTaxNo, fields.SellerTaxNo));
 
         var ocr = new InvoiceOcrText { Text = text.Replace("¥299.00", "¥299.50") };
         ocr.Fields["BUYERNAME"] = "厂商识别的购买方";

@@ -79,7 +79,7 @@ public class MessageDispatcher : IMessageDispatcher, ITransientDependency
         }
 
         // An explicit channel on the request overrides the template's channel. The secondary list
-        // is still filtered against the template's own Channel, not against this value.
+        // skips both the template's own Channel and this value.
         var channel = request.Channel ?? template.Channel;
         // 主题也走模板渲染（含 {{...}} 占位符）；未提供主题则用模板默认主题
         var subject = string.IsNullOrWhiteSpace(request.SubjectOverride ?? template.Subject)
@@ -141,9 +141,10 @@ public class MessageDispatcher : IMessageDispatcher, ITransientDependency
         string? subject,
         string content)
     {
-        // The list is already de-duplicated and excludes the template's primary channel, so each
-        // entry produces at most one extra log.
-        var secondaryChannels = template.GetSecondaryChannelList();
+        // The list is already de-duplicated and excludes the template's primary channel; the
+        // channel the primary copy went to is left out too, so each entry produces at most one
+        // extra log.
+        var secondaryChannels = template.GetSecondaryChannelList().Where(x => x != primaryChannel).ToList();
         if (secondaryChannels.Count == 0)
         {
             return;

@@ -2,9 +2,9 @@
  * Delivers message logs through the sender registered for their channel and records the outcome on
  * the log. DeliverAsync is the single delivery path, used right after a send and also by
  * ProcessPendingAsync. ProcessPendingAsync collects due Pending logs across all tenants under a
- * distributed lock, then delivers each inside its own tenant scope and unit of work. Every outcome
- * (skip, success, scheduled retry or final failure) is written back to the log, and only
- * exceptions thrown by a sender lead to retries.
+ * distributed lock, then, still holding it, delivers each inside its own tenant scope and unit of
+ * work. Every outcome (skip, success, scheduled retry or final failure) is written back to the log,
+ * and only exceptions thrown by a sender lead to retries.
  */
 using System;
 using System.Collections.Generic;
@@ -31,7 +31,7 @@ namespace RenraTia.Platform.Messaging;
 /// </summary>
 public class MessageOutboxProcessor : IMessageOutboxProcessor, ITransientDependency
 {
-    /// <summary>扫描待投递消息的分布式锁 key（仅在扫描查询期间持有，投递时已释放）。</summary>
+    /// <summary>扫描待投递消息的分布式锁 key（扫描与投递期间持有，投递完成后释放）。</summary>
     private const string ScanLockKey = "RenraTia_MessageOutbox_Scan";
 
     /// <summary>
@@ -84,37 +84,40 @@ public class MessageOutboxProcessor : IMessageOutboxProcessor, ITransientDepende
         var result = new MessageOutboxScanResult();
 
         List<MessageLog> pending;
+        // TryAcquireAsync waits up to 30 seconds. A null handle means the lock was not obtained,
+        // which is reported through the -1 value. The lock is held until the batch is delivered,
+        // so a second scan cannot pick logs that this one is still delivering.
+        await using var lockHandle = await _distributedLock.TryAcquireAsync(
+            ScanLockKey, TimeSpan.FromSeconds(30));
+        if (lockHandle is null)
+        {
+            result.Scanned = -1;
+            return result;
+        }
+
         // The scan runs in its own new unit of work, committed before any delivery, so the per-log
         // units of work below start independently of it.
         using (var scanUow = _unitOfWorkManager.Begin(requiresNew: true))
         {
-            await using (var lockHandle = await _distributedLock.TryAcquireAsync(
-                             ScanLockKey, TimeSpan.FromSeconds(30)))
+            // With the tenant filter off, one query sees every tenant's due logs. The right
+            // tenant is set again for each log in the loop below.
+            using (_dataFilter.Disable<IMultiTenant>())
             {
-                // TryAcquireAsync waits up to 30 seconds. A null handle means the lock was not
-                // obtained, which is reported through the -1 value.
-                if (lockHandle is null)
-                {
-                    result.Scanned = -1;
-                    return result;
-                }
-
-                // With the tenant filter off, one query sees every tenant's due logs. The right
-                // tenant is set again for each log in the loop below.
-                using (_dataFilter.Disable<IMultiTenant>())
-                {
-                    // Captured once, so every row is compared against the same instant.
-                    var now = _clock.Now;
-                    var query = await _logRepository.GetQueryableAsync();
-                    pending = await _asyncExecuter.ToListAsync(query
-                        .Where(x => x.Status == MessageSendStatus.Pending
-                                    && x.NextRetryTime <= now)
-                        .OrderBy(x => x.NextRetryTime)
-                        .Take(20), cancellationToken);
-                }
-
-                await scanUow.CompleteAsync(cancellationToken);
+                // Captured once, so every row is compared against the same instant. A log whose
+                // first delivery threw has no retry time; it is due once the first backoff has
+                // passed since it was created.
+                var now = _clock.Now;
+                var firstRetryCreated = now.AddMinutes(-RetryBackoffMinutes[0]);
+                var query = await _logRepository.GetQueryableAsync();
+                pending = await _asyncExecuter.ToListAsync(query
+                    .Where(x => x.Status == MessageSendStatus.Pending
+                                && (x.NextRetryTime <= now
+                                    || x.NextRetryTime == null && x.CreationTime <= firstRetryCreated))
+                    .OrderBy(x => x.NextRetryTime)
+                    .Take(20), cancellationToken);
             }
+
+            await scanUow.CompleteAsync(cancellationToken);
         }
 
         foreach (var log in pending)

@@ -169,9 +169,9 @@ public class InvoiceFieldParser : ITransientDependency
 
         // 税号同样按顺序：第 1 个是购买方，第 2 个是销售方
         var taxNos = ValuesOf(hits, text, LabelKind.TaxNo)
-            .Select(CleanTaxNo).Where(x => x is not null).ToList();
-        // CleanTaxNo returns null only for blank input, so the filter drops blanks while keeping
-        // buyer-before-seller order.
+            .Select(CleanTaxNo).ToList();
+        // CleanTaxNo returns null for blank input, which keeps its place in buyer-before-seller
+        // order.
         fields.BuyerTaxNo ??= taxNos.ElementAtOrDefault(0);
         fields.SellerTaxNo ??= taxNos.ElementAtOrDefault(1);
 
@@ -181,7 +181,7 @@ public class InvoiceFieldParser : ITransientDependency
         // buyer's. Later occurrences are ignored.
         if (!string.IsNullOrWhiteSpace(addressPhones.ElementAtOrDefault(0)))
         {
-            SplitAddressPhone(addressPhones[0], out var addr, out var phone);
+            SplitAddressPhone(addressPhones[0]!, out var addr, out var phone);
             fields.BuyerAddress ??= addr;
             fields.BuyerPhone ??= phone;
         }
@@ -189,7 +189,7 @@ public class InvoiceFieldParser : ITransientDependency
         var banks = ValuesOf(hits, text, LabelKind.Bank);
         if (!string.IsNullOrWhiteSpace(banks.ElementAtOrDefault(0)))
         {
-            SplitBankAccount(banks[0], out var bankName, out var account);
+            SplitBankAccount(banks[0]!, out var bankName, out var account);
             fields.BuyerBankName ??= bankName;
             fields.BuyerBankAccount ??= account;
         }
@@ -249,9 +249,9 @@ public class InvoiceFieldParser : ITransientDependency
     /// colons, the next line is taken instead, still stopping at the next hit; for example,
     /// "名称:\n某公司" yields "某公司".
     /// </summary>
-    private static List<string> ValuesOf(List<LabelHit> hits, string text, LabelKind kind)
+    private static List<string?> ValuesOf(List<LabelHit> hits, string text, LabelKind kind)
     {
-        var values = new List<string>();
+        var values = new List<string?>();
         for (var i = 0; i < hits.Count; i++)
         {
             var hit = hits[i];
@@ -284,13 +284,10 @@ public class InvoiceFieldParser : ITransientDependency
                 }
             }
 
-            // Empty values are dropped, so positions count only non-empty values. If the buyer's
-            // name is blank, the seller's name shifts to the first position.
+            // Empty values are kept as null, so a blank buyer value keeps the seller's value in
+            // the second position.
             var value = CleanValue(raw);
-            if (!string.IsNullOrWhiteSpace(value))
-            {
-                values.Add(value);
-            }
+            values.Add(string.IsNullOrWhiteSpace(value) ? null : value);
         }
 
         return values;
@@ -388,8 +385,8 @@ public class InvoiceFieldParser : ITransientDependency
     }
 
     /// <summary>
-    /// The month is clamped to 1 to 12 and the day to that month's length; for example, month 13
-    /// day 31 becomes 12-31, and day 30 of February in a non-leap year becomes 02-28.
+    /// A month outside 1 to 12 or a day outside that month's length gives null; for example,
+    /// month 13, or day 30 of February.
     /// </summary>
     private static string? NormalizeDate(string? value)
     {
@@ -402,12 +399,14 @@ public class InvoiceFieldParser : ITransientDependency
         if (!match.Success
             || !int.TryParse(match.Groups[1].Value, out var year)
             || !int.TryParse(match.Groups[2].Value, out var month)
-            || !int.TryParse(match.Groups[3].Value, out var day))
+            || !int.TryParse(match.Groups[3].Value, out var day)
+            || month is < 1 or > 12
+            || day < 1 || day > DateTime.DaysInMonth(year, month))
         {
             return null;
         }
 
-        return new DateTime(year, Math.Clamp(month, 1, 12), Math.Clamp(day, 1, DateTime.DaysInMonth(year, Math.Clamp(month, 1, 12)))).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+        return new DateTime(year, month, day).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
     }
 
     private static decimal? ParseMoney(string? value)

@@ -2,10 +2,11 @@
  * Validates that a tenant may invoice a set of its subscription orders and stores the result as a
  * new invoice request. CreateRequestAsync runs its checks in a fixed order: the caller is not the
  * host, the distinct id count is between 1 and 50, every order is found (read with the tenant
- * filter off), every order belongs to the tenant and is paid, none is held by a live request, and
- * the total is positive. Only after all checks pass does it build the request, with a number from
- * GenerateRequestNoAsync, and insert it. GetOccupiedOrderNosAsync supplies the set of already-held
- * order numbers and is public for other callers.
+ * filter off), every order belongs to the tenant and is paid, none is held by a live request
+ * (checked and inserted under a per-tenant lock), and the total is positive. Only after all checks
+ * pass does it build the request, with a number from GenerateRequestNoAsync, and insert it.
+ * GetOccupiedOrderNosAsync supplies the set of already-held order numbers and is public for other
+ * callers.
  */
 using System;
 using System.Collections.Generic;
@@ -13,6 +14,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Volo.Abp;
 using Volo.Abp.Data;
+using Volo.Abp.DistributedLocking;
 using Volo.Abp.Domain.Repositories;
 using Volo.Abp.Domain.Services;
 using Volo.Abp.Guids;
@@ -31,19 +33,22 @@ public class InvoiceManager : DomainService, IInvoiceManager
     private readonly IGuidGenerator _guidGenerator;
     private readonly IDataFilter _dataFilter;
     private readonly IClock _clock;
+    private readonly IAbpDistributedLock _distributedLock;
 
     public InvoiceManager(
         IRepository<InvoiceRequest, Guid> requestRepository,
         IRepository<TenantSubscriptionOrder, Guid> orderRepository,
         IGuidGenerator guidGenerator,
         IDataFilter dataFilter,
-        IClock clock)
+        IClock clock,
+        IAbpDistributedLock distributedLock)
     {
         _requestRepository = requestRepository;
         _orderRepository = orderRepository;
         _guidGenerator = guidGenerator;
         _dataFilter = dataFilter;
         _clock = clock;
+        _distributedLock = distributedLock;
     }
 
     /// <inheritdoc />
@@ -97,6 +102,15 @@ public class InvoiceManager : DomainService, IInvoiceManager
         {
             throw new BusinessException("RenraTia:Invoice:OrderNotPaid")
                 .WithData("orderNo", unpaid.OrderNo);
+        }
+
+        // One apply per tenant runs from here to the insert, so two concurrent applies cannot both
+        // find the same orders free.
+        await using var applyLock = await _distributedLock.TryAcquireAsync(
+            "RenraTia_Invoice_Apply_" + tenantId, TimeSpan.FromSeconds(30));
+        if (applyLock is null)
+        {
+            throw new BusinessException("RenraTia:Invoice:ApplyInProgress");
         }
 
         // Occupancy is matched by OrderNo rather than Id, and is case-insensitive through the

@@ -55,7 +55,13 @@ public class WeChatMpMessageSender : IMessageSender, ITransientDependency
 
     public async Task SendAsync(MessageSendingContext context)
     {
+        // The same appsettings fallback as IsConfiguredAsync.
         var options = await _settingsStore.GetEffectiveAsync();
+        if (options.AppId.IsNullOrWhiteSpace())
+        {
+            options = _settingsStore.GetConfigurationOptions();
+        }
+
         if (options.AppId.IsNullOrWhiteSpace() || options.AppSecret.IsNullOrWhiteSpace())
         {
             throw new BusinessException("RenraTia:WeChatMpNotConfigured");
