@@ -77,15 +77,7 @@ public class StudentLeave : FullAuditedAggregateRoot<Guid>, IMultiTenant
         ClassName = Check.NotNullOrWhiteSpace(className, nameof(className),
             128);
         EnrollmentId = enrollmentId;
-        // Both ends are cut to the date, so any time of day passed in is dropped; the end may not
-        // come before the start.
-        if (toDate.Date < fromDate.Date)
-        {
-            throw new BusinessException("RenraTia:Education:LeaveRangeInvalid");
-        }
-
-        FromDate = fromDate.Date;
-        ToDate = toDate.Date;
+        SetRange(fromDate, toDate);
         Reason = Check.NotNullOrWhiteSpace(reason, nameof(reason), 500);
         Status = StudentLeaveStatus.Pending;
     }
@@ -97,13 +89,7 @@ public class StudentLeave : FullAuditedAggregateRoot<Guid>, IMultiTenant
     public void Update(DateTime fromDate, DateTime toDate, string reason)
     {
         EnsurePending("RenraTia:Education:LeaveNotPending");
-        if (toDate.Date < fromDate.Date)
-        {
-            throw new BusinessException("RenraTia:Education:LeaveRangeInvalid");
-        }
-
-        FromDate = fromDate.Date;
-        ToDate = toDate.Date;
+        SetRange(fromDate, toDate);
         Reason = Check.NotNullOrWhiteSpace(reason, nameof(reason), 500);
     }
 
@@ -185,6 +171,19 @@ public class StudentLeave : FullAuditedAggregateRoot<Guid>, IMultiTenant
     }
 
     public bool IsPending => Status == StudentLeaveStatus.Pending;
+
+    private void SetRange(DateTime fromDate, DateTime toDate)
+    {
+        // Both ends are cut to the date, so any time of day passed in is dropped; the end may not
+        // come before the start.
+        if (toDate.Date < fromDate.Date)
+        {
+            throw new BusinessException("RenraTia:Education:LeaveRangeInvalid");
+        }
+
+        FromDate = fromDate.Date;
+        ToDate = toDate.Date;
+    }
 
     private void EnsurePending(string errorCode)
     {

@@ -42,26 +42,14 @@ public class WeChatMpMessageSender : IMessageSender, ITransientDependency
 
     public async Task<bool> IsConfiguredAsync()
     {
-        // Falls back to appsettings only when the stored AppId is blank; a stored AppId with a
-        // blank AppSecret reports not configured.
-        var options = await _settingsStore.GetEffectiveAsync();
-        if (options.AppId.IsNullOrWhiteSpace())
-        {
-            options = _settingsStore.GetConfigurationOptions();
-        }
-
+        // A stored AppId with a blank AppSecret reports not configured.
+        var options = await GetOptionsAsync();
         return !options.AppId.IsNullOrWhiteSpace() && !options.AppSecret.IsNullOrWhiteSpace();
     }
 
     public async Task SendAsync(MessageSendingContext context)
     {
-        // The same appsettings fallback as IsConfiguredAsync.
-        var options = await _settingsStore.GetEffectiveAsync();
-        if (options.AppId.IsNullOrWhiteSpace())
-        {
-            options = _settingsStore.GetConfigurationOptions();
-        }
-
+        var options = await GetOptionsAsync();
         if (options.AppId.IsNullOrWhiteSpace() || options.AppSecret.IsNullOrWhiteSpace())
         {
             throw new BusinessException("RenraTia:WeChatMpNotConfigured");
@@ -137,5 +125,12 @@ public class WeChatMpMessageSender : IMessageSender, ITransientDependency
             throw new BusinessException("RenraTia:WeChatMpSendFailed")
                 .WithData("Detail", $"errcode={result.ErrCode}, errmsg={result.ErrMsg}");
         }
+    }
+
+    /// <summary>The stored options, falling back to appsettings only when the stored AppId is blank.</summary>
+    private async Task<WeChatMpOptions> GetOptionsAsync()
+    {
+        var options = await _settingsStore.GetEffectiveAsync();
+        return options.AppId.IsNullOrWhiteSpace() ? _settingsStore.GetConfigurationOptions() : options;
     }
 }
