@@ -80,7 +80,7 @@ public class BillingStatement : FullAuditedAggregateRoot<Guid>, IMultiTenant
         SubscriptionEndTime = subscriptionEndTime;
         // orderNos must not be null, because string.Join throws on a null sequence; the
         // 4000-character cut can end in the middle of an order number.
-        OrderNos = Truncate(string.Join(",", orderNos), 4000);
+        OrderNos = Truncate(string.Join(",", orderNos), BillingStatementConsts.OrderNosMaxLength);
         return this;
     }
 
@@ -95,7 +95,7 @@ public class BillingStatement : FullAuditedAggregateRoot<Guid>, IMultiTenant
         Status = BillingStatementStatus.Sent;
         // Receiver and time are written only on the first change to Sent; a repeat call keeps the
         // original values.
-        Receiver = Truncate(receiver, 128);
+        Receiver = Truncate(receiver, BillingStatementConsts.ReceiverMaxLength);
         SentTime = sentTime;
         return true;
     }
@@ -105,7 +105,7 @@ public class BillingStatement : FullAuditedAggregateRoot<Guid>, IMultiTenant
         // Does not check the current status, so it also replaces Sent with Failed, leaving
         // SentTime and Receiver as they were.
         Status = BillingStatementStatus.Failed;
-        Remark = Truncate(reason, 512);
+        Remark = Truncate(reason, BillingStatementConsts.RemarkMaxLength);
         return this;
     }
 
@@ -118,9 +118,9 @@ public class BillingStatement : FullAuditedAggregateRoot<Guid>, IMultiTenant
 
         // Anything past seven characters is cut before parsing, so a yyyy-MM-dd value keeps its
         // yyyy-MM prefix.
-        if (trimmed.Length > 7)
+        if (trimmed.Length > BillingStatementConsts.PeriodMonthLength)
         {
-            trimmed = trimmed.Substring(0, 7);
+            trimmed = trimmed.Substring(0, BillingStatementConsts.PeriodMonthLength);
         }
 
         if (!DateTime.TryParseExact(
