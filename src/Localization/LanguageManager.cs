@@ -30,7 +30,7 @@ public class LanguageManager : DomainService
 
     public virtual async Task<AppLanguage> CreateAsync(string cultureName, string displayName, bool isEnabled = true)
     {
-        NormalizeAndValidateCulture(cultureName);
+        ValidateCulture(cultureName);
         Check.NotNullOrWhiteSpace(displayName, nameof(displayName), maxLength: 128);
 
         // The duplicate check and the new language use the trimmed culture name.
@@ -55,8 +55,8 @@ public class LanguageManager : DomainService
         // Loads every language and looks for an enabled one other than languageId. Call it before
         // disabling or removing that language. For example, if only "en" is enabled, passing en's
         // id throws.
-        var others = await _languageRepository.GetListAsync();
-        if (!others.Any(x => x.Id != languageId && x.IsEnabled))
+        var languages = await _languageRepository.GetListAsync();
+        if (!languages.Any(x => x.Id != languageId && x.IsEnabled))
         {
             throw new BusinessException("RenraTia:Localization:AtLeastOneEnabledLanguage");
         }
@@ -64,13 +64,13 @@ public class LanguageManager : DomainService
 
     public virtual void ValidateCultureName(string cultureName)
     {
-        NormalizeAndValidateCulture(cultureName);
+        ValidateCulture(cultureName);
     }
 
     /// <summary>
     /// 保留用户原样，仅校验是不是 .NET 认识的文化名（"en" 与 "en-US" 都合法）。
     /// </summary>
-    private static void NormalizeAndValidateCulture(string cultureName)
+    private static void ValidateCulture(string cultureName)
     {
         Check.NotNullOrWhiteSpace(cultureName, nameof(cultureName), maxLength: 32);
 
