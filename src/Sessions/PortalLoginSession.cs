@@ -69,13 +69,13 @@ public class PortalLoginSession : CreationAuditedAggregateRoot<Guid>, IMultiTena
         // Times before login are clamped to LoginTime, and only a strictly later time is stored.
         // Example: with login at 10:00, activity at 09:58 stores 10:00 and returns true. A second
         // call at 10:00 then returns false, so callers can skip saving.
-        var utc = activityTime < LoginTime ? LoginTime : activityTime;
-        if (LastActivityTime.HasValue && utc <= LastActivityTime.Value)
+        var clampedTime = activityTime < LoginTime ? LoginTime : activityTime;
+        if (LastActivityTime.HasValue && clampedTime <= LastActivityTime.Value)
         {
             return false;
         }
 
-        LastActivityTime = utc;
+        LastActivityTime = clampedTime;
         return true;
     }
 
