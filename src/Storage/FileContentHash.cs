@@ -16,7 +16,7 @@ public static class FileContentHash
     public static string Compute(ReadOnlySpan<byte> content)
     {
         // 32 bytes is the SHA-256 digest size, and stackalloc avoids a heap allocation.
-        Span<byte> hash = stackalloc byte[32];
+        Span<byte> hash = stackalloc byte[SHA256.HashSizeInBytes];
         SHA256.HashData(content, hash);
         return Convert.ToHexStringLower(hash);
     }
