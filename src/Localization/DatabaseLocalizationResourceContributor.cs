@@ -87,9 +87,9 @@ namespace RenraTia.Localization
         /// <summary>
         /// 语言由 <see cref="DbLanguageProvider"/> 动态提供，因此这里不能参与静态语言列表缓存。
         /// </summary>
-        public Task<System.Collections.Generic.IEnumerable<string>> GetSupportedCulturesAsync()
+        public Task<IEnumerable<string>> GetSupportedCulturesAsync()
         {
-            return Task.FromResult<System.Collections.Generic.IEnumerable<string>>(Array.Empty<string>());
+            return Task.FromResult<IEnumerable<string>>(Array.Empty<string>());
         }
 
         /// <summary>

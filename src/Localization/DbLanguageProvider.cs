@@ -28,7 +28,7 @@ public class DbLanguageProvider : ILanguageProvider, ITransientDependency
 
     private readonly IUnitOfWorkManager _unitOfWorkManager;
     private readonly IReadOnlyRepository<AppLanguage, Guid> _languageRepository;
-    private readonly Volo.Abp.Localization.AbpLocalizationOptions _localizationOptions;
+    private readonly AbpLocalizationOptions _localizationOptions;
 
     private static IReadOnlyList<LanguageInfo>? _cached;
     /// <summary>
@@ -40,7 +40,7 @@ public class DbLanguageProvider : ILanguageProvider, ITransientDependency
     public DbLanguageProvider(
         IUnitOfWorkManager unitOfWorkManager,
         IReadOnlyRepository<AppLanguage, Guid> languageRepository,
-        IOptions<Volo.Abp.Localization.AbpLocalizationOptions> localizationOptions)
+        IOptions<AbpLocalizationOptions> localizationOptions)
     {
         _unitOfWorkManager = unitOfWorkManager;
         _languageRepository = languageRepository;
