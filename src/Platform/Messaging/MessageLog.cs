@@ -74,14 +74,14 @@ public class MessageLog : CreationAuditedAggregateRoot<Guid>, IMultiTenant
     public void MarkFailed(string? error)
     {
         Status = MessageSendStatus.Failed;
-        ErrorMessage = Truncate(error, 2000);
+        ErrorMessage = Truncate(error, MessageLogConsts.ErrorMaxLength);
         NextRetryTime = null;
     }
 
     public void MarkSkipped(string? reason)
     {
         Status = MessageSendStatus.Skipped;
-        ErrorMessage = Truncate(reason, 2000);
+        ErrorMessage = Truncate(reason, MessageLogConsts.ErrorMaxLength);
         NextRetryTime = null;
     }
 
@@ -93,14 +93,14 @@ public class MessageLog : CreationAuditedAggregateRoot<Guid>, IMultiTenant
     {
         // At most five retries are granted. When RetryCount is already 5 the call returns false
         // and changes nothing, and the caller marks the log Failed.
-        if (RetryCount + 1 > 5)
+        if (RetryCount + 1 > MessageLogConsts.MaxRetryCount)
         {
             return false;
         }
 
         RetryCount++;
         Status = MessageSendStatus.Pending;
-        ErrorMessage = Truncate(error, 2000);
+        ErrorMessage = Truncate(error, MessageLogConsts.ErrorMaxLength);
         NextRetryTime = nextRetryTime;
         return true;
     }

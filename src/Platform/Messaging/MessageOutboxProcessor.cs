@@ -114,7 +114,7 @@ public class MessageOutboxProcessor : IMessageOutboxProcessor, ITransientDepende
                                 && (x.NextRetryTime <= now
                                     || x.NextRetryTime == null && x.CreationTime <= firstRetryCreated))
                     .OrderBy(x => x.NextRetryTime)
-                    .Take(20), cancellationToken);
+                    .Take(MessageLogConsts.OutboxBatchSize), cancellationToken);
             }
 
             await scanUow.CompleteAsync(cancellationToken);

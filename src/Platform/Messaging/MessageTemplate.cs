@@ -135,7 +135,7 @@ public class MessageTemplate : FullAuditedAggregateRoot<Guid>, IMultiTenant
     {
         // Length is checked on the raw value before trimming, so padding counts toward the 128
         // limit; blank input is stored as null.
-        Check.Length(value, nameof(SecondaryChannels), 128);
+        Check.Length(value, nameof(SecondaryChannels), MessageTemplateConsts.SecondaryChannelsMaxLength);
         SecondaryChannels = string.IsNullOrWhiteSpace(value) ? null : value.Trim();
     }
 
@@ -143,16 +143,16 @@ public class MessageTemplate : FullAuditedAggregateRoot<Guid>, IMultiTenant
     {
         // Check.NotNullOrWhiteSpace throws for null, blank, or longer than 128 characters, and
         // returns the value otherwise.
-        Code = Check.NotNullOrWhiteSpace(code, nameof(code), 128);
+        Code = Check.NotNullOrWhiteSpace(code, nameof(code), MessageTemplateConsts.CodeMaxLength);
     }
 
     private void SetName(string name)
     {
-        Name = Check.NotNullOrWhiteSpace(name, nameof(name), 128);
+        Name = Check.NotNullOrWhiteSpace(name, nameof(name), MessageTemplateConsts.NameMaxLength);
     }
 
     private void SetContent(string content)
     {
-        Content = Check.NotNullOrWhiteSpace(content, nameof(content), 8000);
+        Content = Check.NotNullOrWhiteSpace(content, nameof(content), MessageTemplateConsts.ContentMaxLength);
     }
 }
