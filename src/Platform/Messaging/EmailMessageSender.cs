@@ -53,7 +53,7 @@ public class EmailMessageSender : IMessageSender, ITransientDependency
         // A missing subject falls back to a fixed English title, and the content is sent as it is.
         await _emailSender.SendAsync(
             to: context.Receiver!,
-            subject: context.Subject ?? "RenraTia Notification",
+            subject: context.Subject ?? MessageConsts.DefaultEmailSubject,
             body: context.Content,
             isBodyHtml: true
         );

@@ -57,7 +57,7 @@ public class InAppMessageSender : IMessageSender, ITransientDependency
         // else gets a notice for all, and the notice is never pinned.
         var notice = new SysNotice(
             _guidGenerator.Create(),
-            context.Subject ?? "系统消息",
+            context.Subject ?? MessageConsts.DefaultInAppTitle,
             context.Content,
             NoticeType.System,
             isTop: false,

@@ -14,7 +14,7 @@ public class WeChatMpSettingDefinitionProvider : SettingDefinitionProvider
     public override void Define(ISettingDefinitionContext context)
     {
         context.Add(
-            new SettingDefinition("RenraTia.WeChatMp.OptionsJson")
+            new SettingDefinition(WeChatMpSettingNames.OptionsJson)
         );
     }
 }

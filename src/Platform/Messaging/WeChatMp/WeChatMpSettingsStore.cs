@@ -51,7 +51,7 @@ public class WeChatMpSettingsStore : DomainService
     /// </summary>
     public async Task<WeChatMpOptions?> FindStoredAsync()
     {
-        var json = await _settingProvider.GetOrNullAsync("RenraTia.WeChatMp.OptionsJson");
+        var json = await _settingProvider.GetOrNullAsync(WeChatMpSettingNames.OptionsJson);
         // Blank or unparsable stored JSON is treated as not stored, so callers fall back to
         // configuration.
         if (string.IsNullOrWhiteSpace(json))
@@ -86,7 +86,7 @@ public class WeChatMpSettingsStore : DomainService
         if (options == null)
         {
             // Writing an empty string makes FindStoredAsync return null again.
-            await _settingManager.SetGlobalAsync("RenraTia.WeChatMp.OptionsJson", string.Empty);
+            await _settingManager.SetGlobalAsync(WeChatMpSettingNames.OptionsJson, string.Empty);
             return;
         }
 
@@ -97,6 +97,6 @@ public class WeChatMpSettingsStore : DomainService
             DefaultIgnoreCondition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull,
             WriteIndented = false
         });
-        await _settingManager.SetGlobalAsync("RenraTia.WeChatMp.OptionsJson", json);
+        await _settingManager.SetGlobalAsync(WeChatMpSettingNames.OptionsJson, json);
     }
 }
