@@ -39,28 +39,28 @@ public class TencentSmsGateway : ISmsGateway, ITransientDependency
     /// </summary>
     public bool IsConfigured(SmsOptions options)
     {
-        var t = options.Tencent;
-        return !string.IsNullOrWhiteSpace(t.SecretId) && !string.IsNullOrWhiteSpace(t.SecretKey)
-            && !string.IsNullOrWhiteSpace(t.SdkAppId) && !string.IsNullOrWhiteSpace(t.SignName)
-            && !string.IsNullOrWhiteSpace(t.TemplateCode) && !string.IsNullOrWhiteSpace(t.Endpoint);
+        var tencent = options.Tencent;
+        return !string.IsNullOrWhiteSpace(tencent.SecretId) && !string.IsNullOrWhiteSpace(tencent.SecretKey)
+            && !string.IsNullOrWhiteSpace(tencent.SdkAppId) && !string.IsNullOrWhiteSpace(tencent.SignName)
+            && !string.IsNullOrWhiteSpace(tencent.TemplateCode) && !string.IsNullOrWhiteSpace(tencent.Endpoint);
     }
 
     public async Task SendAsync(SmsOptions options, SmsSendRequest request, CancellationToken cancellationToken = default)
     {
         if (!IsConfigured(options)) throw new BusinessException("RenraTia:SmsGatewayNotConfigured");
-        var o = options.Tencent;
+        var tencent = options.Tencent;
         // Example: with Templates [{Code "login", TemplateCode "T1"}], a request with TemplateCode
         // "LOGIN" uses T1, while a null or unmapped code uses the provider-level TemplateCode.
-        var templateCode = o.Templates.FirstOrDefault(x => string.Equals(x.Code, request.TemplateCode, StringComparison.OrdinalIgnoreCase))?.TemplateCode ?? o.TemplateCode;
-        var nation = string.IsNullOrWhiteSpace(o.NationCode) ? "86" : o.NationCode;
+        var templateCode = tencent.Templates.FirstOrDefault(x => string.Equals(x.Code, request.TemplateCode, StringComparison.OrdinalIgnoreCase))?.TemplateCode ?? tencent.TemplateCode;
+        var nation = string.IsNullOrWhiteSpace(tencent.NationCode) ? "86" : tencent.NationCode;
         // Example: "12345" with the default nation becomes "+8612345", while "+4412345" is sent
         // unchanged.
         var phone = request.Phone.StartsWith("+") ? request.Phone : $"+{nation}{request.Phone}";
         var requestPayload = new
         {
             PhoneNumberSet = new[] { phone },
-            SmsSdkAppId = o.SdkAppId!,
-            SignName = o.SignName!,
+            SmsSdkAppId = tencent.SdkAppId!,
+            SignName = tencent.SignName!,
             TemplateId = templateCode!,
             TemplateParamSet = new[] { request.Content }
         };
@@ -72,18 +72,18 @@ public class TencentSmsGateway : ISmsGateway, ITransientDependency
         // The date is derived from the same timestamp in UTC, so the credential-scope date and
         // X-TC-Timestamp always agree, even across midnight.
         var date = DateTimeOffset.FromUnixTimeSeconds(timestamp).UtcDateTime.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
-        var host = new Uri(o.Endpoint!).Host;
-        var authorization = Tc3Signature(o.SecretId!, o.SecretKey!, payload, timestamp, date, host);
+        var host = new Uri(tencent.Endpoint!).Host;
+        var authorization = Tc3Signature(tencent.SecretId!, tencent.SecretKey!, payload, timestamp, date, host);
 
         using var content = new StringContent(payload, Encoding.UTF8, "application/json");
-        using var message = new HttpRequestMessage(HttpMethod.Post, o.Endpoint)
+        using var message = new HttpRequestMessage(HttpMethod.Post, tencent.Endpoint)
         {
             Content = content
         };
         message.Headers.Add("X-TC-Action", "SendSms");
         message.Headers.Add("X-TC-Version", "2021-01-11");
         message.Headers.Add("X-TC-Timestamp", timestamp.ToString(CultureInfo.InvariantCulture));
-        message.Headers.Add("X-TC-Region", string.IsNullOrWhiteSpace(o.Region) ? "ap-guangzhou" : o.Region);
+        message.Headers.Add("X-TC-Region", string.IsNullOrWhiteSpace(tencent.Region) ? "ap-guangzhou" : tencent.Region);
         // Added without validation so the value built by Tc3Signature is sent exactly as composed.
         message.Headers.TryAddWithoutValidation("Authorization", authorization);
 
@@ -106,17 +106,17 @@ public class TencentSmsGateway : ISmsGateway, ITransientDependency
             var root = doc.RootElement;
             // Tencent can report API failures inside a 2xx response under Response.Error, so the
             // HTTP status alone doesn't prove delivery.
-            if (root.TryGetProperty("Response", out var root2))
+            if (root.TryGetProperty("Response", out var responseElement))
             {
-                if (root2.TryGetProperty("Error", out var error))
+                if (responseElement.TryGetProperty("Error", out var error))
                 {
                     if (error.TryGetProperty("Code", out var code)) providerCode = code.GetString();
-                    if (error.TryGetProperty("Message", out var message2)) providerMessage = message2.GetString();
+                    if (error.TryGetProperty("Message", out var errorMessage)) providerMessage = errorMessage.GetString();
                 }
 
                 // Only the first entry is checked because the request always carries exactly one
                 // phone number.
-                if (root2.TryGetProperty("SendStatusSet", out var statusSet) && statusSet.GetArrayLength() > 0)
+                if (responseElement.TryGetProperty("SendStatusSet", out var statusSet) && statusSet.GetArrayLength() > 0)
                 {
                     var first = statusSet[0];
                     if (first.TryGetProperty("Code", out var statusCode)) providerStatusCode = statusCode.GetString();
@@ -173,8 +173,7 @@ public class TencentSmsGateway : ISmsGateway, ITransientDependency
         static byte[] Hmac(byte[] key, string value)
         {
             using var mac = new HMACSHA256(key);
-            var sig = mac.ComputeHash(Encoding.UTF8.GetBytes(value));
-            return sig;
+            return mac.ComputeHash(Encoding.UTF8.GetBytes(value));
         }
 
         // The fields, in order, are: the method, the path "/", an empty query, the two canonical
