@@ -194,8 +194,8 @@ public class WeChatMpClient : ITransientDependency
         bool forceRefresh)
     {
         var accessToken = await GetAccessTokenAsync(options, forceRefresh);
-        var url2 = "https://api.weixin.qq.com/cgi-bin/message/template/send?access_token="
-                   + Uri.EscapeDataString(accessToken);
+        var sendUrl = "https://api.weixin.qq.com/cgi-bin/message/template/send?access_token="
+                      + Uri.EscapeDataString(accessToken);
 
         // The data is embedded as a parsed JsonElement so it serializes as a nested object;
         // passing dataJson itself would serialize it as one JSON string.
@@ -212,7 +212,7 @@ public class WeChatMpClient : ITransientDependency
 
         var bodyJson = JsonSerializer.Serialize(bodyObj);
         using var content = new StringContent(bodyJson, Encoding.UTF8, "application/json");
-        using var response = await HttpClient.PostAsync(url2, content);
+        using var response = await HttpClient.PostAsync(sendUrl, content);
 
         // The outcome is taken from errcode in the response body rather than from the HTTP status,
         // and Success depends only on ErrCode being 0.
@@ -268,10 +268,10 @@ public class WeChatMpClient : ITransientDependency
         // token error the refreshed response is returned as is, without a second check.
         using (var probe = JsonDocument.Parse(body))
         {
-            var hasErr = probe.RootElement.TryGetProperty("errcode", out var errEl)
+            var errCode = probe.RootElement.TryGetProperty("errcode", out var errEl)
                 ? errEl.GetInt64()
                 : 0;
-            if (IsTokenExpiredError(hasErr))
+            if (IsTokenExpiredError(errCode))
             {
                 body = await InvokeAsync(true);
             }
@@ -302,8 +302,8 @@ public class WeChatMpClient : ITransientDependency
     /// </summary>
     private static string DescribeError(JsonElement root)
     {
-        var code = root.TryGetProperty("errcode", out var c) ? c.GetInt64() : -1;
-        var msg = root.TryGetProperty("errmsg", out var m) ? m.GetString() : null;
+        var code = root.TryGetProperty("errcode", out var codeEl) ? codeEl.GetInt64() : -1;
+        var msg = root.TryGetProperty("errmsg", out var msgEl) ? msgEl.GetString() : null;
         return $"errcode={code}, errmsg={msg}";
     }
 

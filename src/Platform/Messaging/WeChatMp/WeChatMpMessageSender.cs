@@ -76,18 +76,18 @@ public class WeChatMpMessageSender : IMessageSender, ITransientDependency
                 {
                     if (root.TryGetProperty("template_id", out var tidEl))
                     {
-                        var tid = tidEl.GetString();
-                        if (!string.IsNullOrEmpty(tid))
+                        var overrideTemplateId = tidEl.GetString();
+                        if (!string.IsNullOrEmpty(overrideTemplateId))
                         {
-                            templateId = tid;
+                            templateId = overrideTemplateId;
                         }
                     }
                     if (root.TryGetProperty("url", out var urlEl))
                     {
-                        var u = urlEl.GetString();
-                        if (!string.IsNullOrEmpty(u))
+                        var overrideUrl = urlEl.GetString();
+                        if (!string.IsNullOrEmpty(overrideUrl))
                         {
-                            url = u;
+                            url = overrideUrl;
                         }
                     }
                 }
