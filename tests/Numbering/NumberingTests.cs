@@ -1,5 +1,5 @@
 /*
- * Numbering (issue 3): business numbers per code, period and tenant, safe under concurrency; the
+ * Numbering: business numbers per code, period and tenant, safe under concurrency; the
  * rule overrides and their validation; ids from the Yitter generator.
  */
 using System;

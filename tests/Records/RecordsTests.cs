@@ -1,5 +1,5 @@
 /*
- * File descriptors and content hashes, portal login sessions and field security rules (issue 10).
+ * File descriptors and content hashes, portal login sessions and field security rules.
  */
 using System;
 using System.IO;

@@ -1,5 +1,5 @@
 /*
- * Reviews (issue 10): opening a ticket through ReviewManager and deciding it step by step.
+ * Reviews: opening a ticket through ReviewManager and deciding it step by step.
  */
 using System;
 using System.Linq;

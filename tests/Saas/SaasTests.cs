@@ -1,5 +1,5 @@
 /*
- * Subscriptions, quotas, invoices and payments (issue 6): the gateways and their selector, subscription
+ * Subscriptions, quotas, invoices and payments: the gateways and their selector, subscription
  * orders and their confirmation, the expiry scan, the quota checks, invoice requests, invoice text
  * parsing, and the rules of editions, subscriptions, orders and statements.
  */

@@ -1,5 +1,5 @@
 /*
- * Textbook catalogue (issue 10): the managers' create and update with validation and the
+ * Textbook catalogue: the managers' create and update with validation and the
  * concurrency stamp (a refused update leaves the row as saved), and the repositories' filtered
  * lists, counts, navigation and delete-all.
  */
