@@ -326,11 +326,11 @@ public class DemoDataSeedContributor : IDataSeedContributor, ITransientDependenc
 
         // A number is drawn from the numbering service only on this creation path, so reruns never
         // use up student numbers.
-        var previewNo = await _numberingService.NextAsync("Student", "STU", 4);
+        var studentNo = await _numberingService.NextAsync("Student", "STU", 4);
         var student = new Student(
             _guidGenerator.Create(),
             _currentTenant.Id,
-            previewNo,
+            studentNo,
             DemoStudentName,
             Gender.Female,
             new DateTime(2012, 5, 18),
@@ -391,11 +391,11 @@ public class DemoDataSeedContributor : IDataSeedContributor, ITransientDependenc
         if (course == null)
         {
             // The course number is drawn only when a new course is created.
-            var coursePreviewNo = await _numberingService.NextAsync("Course", "CRS", 4);
+            var courseNo = await _numberingService.NextAsync("Course", "CRS", 4);
             course = new Course(
                 _guidGenerator.Create(),
                 _currentTenant.Id,
-                coursePreviewNo,
+                courseNo,
                 DemoCourseName,
                 CourseBillingType.ByHour,
                 180m,
@@ -423,11 +423,11 @@ public class DemoDataSeedContributor : IDataSeedContributor, ITransientDependenc
         var startDate = today.AddDays(-28);
 
         // The class number is drawn only when the class is new.
-        var classPreviewNo = await _numberingService.NextAsync("CourseClass", "CLS", 4);
+        var classNo = await _numberingService.NextAsync("CourseClass", "CLS", 4);
         demoClass = new CourseClass(
             _guidGenerator.Create(),
             _currentTenant.Id,
-            classPreviewNo,
+            classNo,
             course.Id,
             course.Name,
             DemoClassName,
@@ -483,13 +483,13 @@ public class DemoDataSeedContributor : IDataSeedContributor, ITransientDependenc
             var slot = slots[i];
             // Each new lesson draws its own number, so a partial top-up uses only as many numbers
             // as lessons it adds.
-            var lessonPreviewNo = await _numberingService.NextAsync("Lesson", "LSN", 4);
+            var lessonNo = await _numberingService.NextAsync("Lesson", "LSN", 4);
             // Class name, course name, teacher and classroom are copied from the class record onto
             // each lesson rather than looked up.
             var lesson = new Lesson(
                 _guidGenerator.Create(),
                 _currentTenant.Id,
-                lessonPreviewNo,
+                lessonNo,
                 demoClass.Id,
                 demoClass.Name,
                 demoClass.CourseName,
