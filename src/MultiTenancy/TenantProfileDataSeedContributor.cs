@@ -132,7 +132,7 @@ public class TenantProfileDataSeedContributor : IDataSeedContributor, ITransient
                 g => g.OrderByDescending(x => x.CreationTime).First());
         // Inactive domains are dropped here, so they count toward neither ActiveDomainCount nor
         // OwnDomainCount.
-        var ownDomainsByTenant = domains
+        var activeDomainsByTenant = domains
             .Where(x => tenantIds.Contains(x.TenantId) && x.IsActive)
             .GroupBy(x => x.TenantId)
             .ToDictionary(g => g.Key, g => g.ToList());
@@ -164,7 +164,7 @@ public class TenantProfileDataSeedContributor : IDataSeedContributor, ITransient
             // A missing entry leaves the variable null, so the facts below become false, null or
             // zero.
             databaseByTenant.TryGetValue(tenant.Id, out var database);
-            ownDomainsByTenant.TryGetValue(tenant.Id, out var activeDomains);
+            activeDomainsByTenant.TryGetValue(tenant.Id, out var activeDomains);
             subscriptionByTenant.TryGetValue(tenant.Id, out var subscription);
             // For example, three active domains of which one has Entry OwnDomain give
             // ActiveDomainCount 3 and OwnDomainCount 1.
