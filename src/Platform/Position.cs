@@ -58,11 +58,11 @@ public class Position : FullAuditedAggregateRoot<Guid>, IMultiTenant
 
     private void SetCode(string code)
     {
-        Code = Check.NotNullOrWhiteSpace(code, nameof(code), maxLength: 64);
+        Code = Check.NotNullOrWhiteSpace(code, nameof(code), maxLength: PositionConsts.CodeMaxLength);
     }
 
     private void SetName(string name)
     {
-        Name = Check.NotNullOrWhiteSpace(name, nameof(name), maxLength: 128);
+        Name = Check.NotNullOrWhiteSpace(name, nameof(name), maxLength: PositionConsts.NameMaxLength);
     }
 }

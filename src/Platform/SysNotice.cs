@@ -92,12 +92,12 @@ public class SysNotice : FullAuditedAggregateRoot<Guid>
 
     private void SetTitle(string title)
     {
-        Title = Check.NotNullOrWhiteSpace(title, nameof(title), 256);
+        Title = Check.NotNullOrWhiteSpace(title, nameof(title), NoticeConsts.TitleMaxLength);
     }
 
     private void SetContent(string content)
     {
-        Content = Check.NotNullOrWhiteSpace(content, nameof(content), 8000);
+        Content = Check.NotNullOrWhiteSpace(content, nameof(content), NoticeConsts.ContentMaxLength);
     }
 
     private void SetTarget(NoticeTargetType targetType, Guid? targetUserId, string? targetKey)
@@ -113,7 +113,7 @@ public class SysNotice : FullAuditedAggregateRoot<Guid>
                 break;
             case NoticeTargetType.Role:
             case NoticeTargetType.OrganizationUnit:
-                Check.NotNullOrWhiteSpace(targetKey, nameof(targetKey), 128);
+                Check.NotNullOrWhiteSpace(targetKey, nameof(targetKey), NoticeConsts.TargetKeyMaxLength);
                 TargetUserId = null;
                 TargetKey = targetKey!.Trim();
                 break;

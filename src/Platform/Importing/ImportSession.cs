@@ -68,6 +68,6 @@ public class ImportSession : FullAuditedAggregateRoot<Guid>, IMultiTenant
         Status = ImportSessionStatus.Failed;
         // The error is cut to 1000 characters. Row counts are left as they were, either zeros or
         // values from an earlier Complete.
-        ErrorMessage = error?.Length > 1000 ? error[..1000] : error;
+        ErrorMessage = error?.Length > ImportSessionConsts.ErrorMessageMaxLength ? error[..ImportSessionConsts.ErrorMessageMaxLength] : error;
     }
 }

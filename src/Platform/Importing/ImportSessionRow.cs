@@ -42,8 +42,8 @@ public class ImportSessionRow : Entity<Guid>, IMultiTenant
         SessionId = sessionId;
         RowNumber = rowNumber;
         Success = success;
-        Error = Truncate(error, 1000);
-        Summary = Truncate(summary, 500);
+        Error = Truncate(error, ImportSessionConsts.ErrorMaxLength);
+        Summary = Truncate(summary, ImportSessionConsts.SummaryMaxLength);
     }
 
     /// <summary>

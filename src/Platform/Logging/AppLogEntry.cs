@@ -32,11 +32,11 @@ public class AppLogEntry : Entity<Guid>
     {
         Timestamp = timestamp;
         Level = level;
-        Message = Truncate(message, 4000)!;
+        Message = Truncate(message, AppLogEntryConsts.MessageMaxLength)!;
         TraceId = Truncate(traceId, 64);
         Logger = Truncate(logger, 256);
         RequestPath = Truncate(requestPath, 256);
-        Exception = Truncate(exception, 8000);
+        Exception = Truncate(exception, AppLogEntryConsts.ExceptionMaxLength);
     }
 
     /// <summary>

@@ -44,8 +44,8 @@ public class NumberSequence : Entity<Guid>, IMultiTenant
     {
         // A blank value, a code over 32 characters or a period over 8 characters throws here;
         // initialValue defaults to 1.
-        BizCode = Check.NotNullOrWhiteSpace(bizCode, nameof(bizCode), maxLength: 32);
-        Period = Check.NotNullOrWhiteSpace(period, nameof(period), maxLength: 8);
+        BizCode = Check.NotNullOrWhiteSpace(bizCode, nameof(bizCode), maxLength: NumberSequenceConsts.BizCodeMaxLength);
+        Period = Check.NotNullOrWhiteSpace(period, nameof(period), maxLength: NumberSequenceConsts.PeriodMaxLength);
         CurrentValue = initialValue;
         TenantId = tenantId;
     }

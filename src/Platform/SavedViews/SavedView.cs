@@ -44,7 +44,7 @@ public class SavedView : FullAuditedAggregateRoot<Guid>, IMultiTenant
     {
         UserId = userId;
         TenantId = tenantId;
-        PageKey = Check.NotNullOrWhiteSpace(pageKey, nameof(pageKey), maxLength: 64);
+        PageKey = Check.NotNullOrWhiteSpace(pageKey, nameof(pageKey), maxLength: SavedViewConsts.PageKeyMaxLength);
         SetName(name);
         SetQueryString(queryString);
         IsDefault = isDefault;
@@ -54,7 +54,7 @@ public class SavedView : FullAuditedAggregateRoot<Guid>, IMultiTenant
     {
         // The 50-character limit is checked before trimming, so padded input can be rejected even
         // when its trimmed form would fit.
-        Name = Check.NotNullOrWhiteSpace(name, nameof(name), maxLength: 50).Trim();
+        Name = Check.NotNullOrWhiteSpace(name, nameof(name), maxLength: SavedViewConsts.NameMaxLength).Trim();
     }
 
     /// <summary>剥掉 PageIndex：翻页是查询过程的一部分，不应该被固化成"视图"。</summary>
@@ -72,7 +72,7 @@ public class SavedView : FullAuditedAggregateRoot<Guid>, IMultiTenant
 
         // Throws if the kept string is longer than 2000 characters; null input has already become
         // empty.
-        QueryString = Check.Length(kept, nameof(queryString), 2000);
+        QueryString = Check.Length(kept, nameof(queryString), SavedViewConsts.QueryStringMaxLength);
     }
 
     public void SetDefault(bool isDefault)
