@@ -60,16 +60,16 @@ public sealed record CronDescription(
 
         // Needs a literal * weekday, so 0 6 * * * gives daily at 06:00, while a numeric weekday
         // falls through to the weekly check below.
-        if (int.TryParse(minute, out var min) &&
-            int.TryParse(hour, out var hr) &&
+        if (int.TryParse(minute, out var dailyMinute) &&
+            int.TryParse(hour, out var dailyHour) &&
             everyDay &&
             dayOfWeek == "*")
         {
-            return new CronDescription(CronDescriptionKind.DailyAt, Hour: hr, Minute: min);
+            return new CronDescription(CronDescriptionKind.DailyAt, Hour: dailyHour, Minute: dailyMinute);
         }
 
-        if (int.TryParse(minute, out var m2) &&
-            int.TryParse(hour, out var h2) &&
+        if (int.TryParse(minute, out var weeklyMinute) &&
+            int.TryParse(hour, out var weeklyHour) &&
             everyDay &&
             int.TryParse(dayOfWeek, out var dow) &&
             dow is >= 0 and <= 7)
@@ -77,13 +77,13 @@ public sealed record CronDescription(
             // Cron allows both 0 and 7 for Sunday, so 7 is folded to 0; for example 30 8 * * 7
             // becomes Sunday at 08:30.
             var dayOfWeekValue = (DayOfWeek)(dow == 7 ? 0 : dow);
-            return new CronDescription(CronDescriptionKind.WeeklyAt, Hour: h2, Minute: m2, Weekday: dayOfWeekValue);
+            return new CronDescription(CronDescriptionKind.WeeklyAt, Hour: weeklyHour, Minute: weeklyMinute, Weekday: dayOfWeekValue);
         }
 
         // Requires month and weekday to be *, so 0 9 15 * * gives day 15 at 09:00, while 0 9 15 6
         // * and 0 9 32 * * stay Custom.
-        if (int.TryParse(minute, out var m3) &&
-            int.TryParse(hour, out var h3) &&
+        if (int.TryParse(minute, out var monthlyMinute) &&
+            int.TryParse(hour, out var monthlyHour) &&
             dayOfWeek == "*" &&
             month == "*" &&
             int.TryParse(dayOfMonth, out var dom) &&
@@ -91,8 +91,8 @@ public sealed record CronDescription(
         {
             return new CronDescription(
                 CronDescriptionKind.MonthlyOnDay,
-                Hour: h3,
-                Minute: m3,
+                Hour: monthlyHour,
+                Minute: monthlyMinute,
                 DayOfMonth: dom);
         }
 

@@ -192,7 +192,7 @@ public class PlatformDataSeedContributor : IDataSeedContributor, ITransientDepen
             // NextRunTime null. Otherwise the next occurrence after the clock's current time is
             // stored. For example, "0 3 * * *" seeded at 14:00 gives 03:00 the next day under the
             // usual five-field cron reading.
-            job.NextRunTime = CronSchedule.TryParse(cron, out var c, out _) ? c.GetNextOccurrence(_clock.Now) : null;
+            job.NextRunTime = CronSchedule.TryParse(cron, out var schedule, out _) ? schedule.GetNextOccurrence(_clock.Now) : null;
             await _jobRepository.InsertAsync(job, autoSave: true);
         }
     }
