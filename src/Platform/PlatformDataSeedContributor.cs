@@ -221,7 +221,7 @@ public class PlatformDataSeedContributor : IDataSeedContributor, ITransientDepen
     }
 
     /// <summary>
-    /// 预置的报名/下单触达模板（P3-3）。旧环境缺失的模板会按 Code 补齐，已维护过的模板不覆盖。
+    /// 预置的报名/下单触达模板。旧环境缺失的模板会按 Code 补齐，已维护过的模板不覆盖。
     /// </summary>
     private async Task SeedMessageTemplatesAsync()
     {
