@@ -5,7 +5,6 @@
  */
 using System;
 using System.Collections.Generic;
-using RenraTia.Platform;
 
 namespace RenraTia.Platform;
 
