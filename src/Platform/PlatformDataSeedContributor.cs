@@ -347,7 +347,7 @@ public class PlatformDataSeedContributor : IDataSeedContributor, ITransientDepen
     }
 
     /// <summary>
-    /// 预置租户版本（P2-7）。旧环境缺失的版本会补齐，已有的不覆盖。
+    /// 预置租户版本。旧环境缺失的版本会补齐，已有的不覆盖。
     /// </summary>
     private async Task SeedEditionsAsync()
     {
