@@ -10,6 +10,6 @@ public class AiSettingDefinitionProvider : SettingDefinitionProvider
 {
     public override void Define(ISettingDefinitionContext context)
     {
-        context.Add(new SettingDefinition("RenraTia.Ai.OptionsJson"));
+        context.Add(new SettingDefinition(AiSettingNames.OptionsJson));
     }
 }

@@ -39,7 +39,7 @@ public class AiSettingsStore : DomainService
     /// <summary>Stored options; null when nothing has been saved or the stored value is unreadable.</summary>
     public async Task<AiOptions?> FindStoredAsync()
     {
-        var raw = await _settingProvider.GetOrNullAsync("RenraTia.Ai.OptionsJson");
+        var raw = await _settingProvider.GetOrNullAsync(AiSettingNames.OptionsJson);
         if (string.IsNullOrWhiteSpace(raw))
         {
             return null;
@@ -62,7 +62,7 @@ public class AiSettingsStore : DomainService
         {
             // An empty string is written instead of removing the setting; FindStoredAsync treats
             // it, like any blank value, as nothing stored.
-            await _settingManager.SetGlobalAsync("RenraTia.Ai.OptionsJson", string.Empty);
+            await _settingManager.SetGlobalAsync(AiSettingNames.OptionsJson, string.Empty);
             return;
         }
 
@@ -70,6 +70,6 @@ public class AiSettingsStore : DomainService
         // these nullable properties is null again.
         var json = JsonSerializer.Serialize(options,
             new JsonSerializerOptions { DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull });
-        await _settingManager.SetGlobalAsync("RenraTia.Ai.OptionsJson", json);
+        await _settingManager.SetGlobalAsync(AiSettingNames.OptionsJson, json);
     }
 }

@@ -28,7 +28,7 @@ public class NumberingSettingDefinitionProvider : SettingDefinitionProvider
         // Has no default value and is hidden from clients; inheritance lets a lookup fall back to
         // a higher-level value such as the global one SaveAsync writes.
         context.Add(new SettingDefinition(
-            "RenraTia.Numbering.RulesJson",
+            NumberingSettingNames.RulesJson,
             null,
             isVisibleToClients: false,
             isInherited: true,
@@ -54,7 +54,7 @@ public class NumberingRulesStore : DomainService
     /// <summary>读取当前有效的覆盖规则（未覆盖的业务不出现）。</summary>
     public async Task<List<NumberingRule>> GetOverridesAsync()
     {
-        var json = await _settingProvider.GetOrNullAsync("RenraTia.Numbering.RulesJson");
+        var json = await _settingProvider.GetOrNullAsync(NumberingSettingNames.RulesJson);
         // A missing or blank setting, which is also what an empty save writes, means there are no
         // overrides.
         if (string.IsNullOrWhiteSpace(json))
@@ -147,6 +147,6 @@ public class NumberingRulesStore : DomainService
                 WriteIndented = false
             });
         // Always writes the global value, replacing the whole previous array.
-        await _settingManager.SetGlobalAsync("RenraTia.Numbering.RulesJson", value);
+        await _settingManager.SetGlobalAsync(NumberingSettingNames.RulesJson, value);
     }
 }
