@@ -31,10 +31,10 @@ public class Course : FullAuditedAggregateRoot<Guid>, IMultiTenant
     /// <summary>总课次（计课次/一对一计课次必填）。</summary>
     public int? TotalSessions { get; private set; }
 
-    /// <summary>课时折算（分钟/课时），计课时/一对一计课时使用，默认 45（工期.md §三 3.2）。</summary>
+    /// <summary>课时折算（分钟/课时），计课时/一对一计课时使用，默认 45。</summary>
     public int SessionMinutes { get; private set; }
 
-    /// <summary>课次有效期（天，从报名日起算）；课时类型无此概念。null 为不限期，缺省继承消课规则 DefaultValidityDays（工期.md §三 3.2）。</summary>
+    /// <summary>课次有效期（天，从报名日起算）；课时类型无此概念。null 为不限期，缺省继承消课规则 DefaultValidityDays。</summary>
     public int? ValidityDays { get; private set; }
 
     /// <summary>科目（首期轻量持久化，教学资源正式接入后承接学科选单）。</summary>

@@ -9,7 +9,7 @@ using Volo.Abp.MultiTenancy;
 namespace RenraTia.Education;
 
 /// <summary>
-/// 时间s.md §5.1 节假日日期池：租户维护的法定/校历节假日日期，智能排课扣减可上课次数。
+/// 节假日日期池：租户维护的法定/校历节假日日期，智能排课扣减可上课次数。
 /// 唯一键（租户 + 日期）；日期存当天 00:00（年化换算在查询层做）。
 /// </summary>
 public class EducationHoliday : FullAuditedAggregateRoot<Guid>, IMultiTenant

@@ -15,7 +15,7 @@ using Volo.Abp.DependencyInjection;
 namespace RenraTia.Education;
 
 /// <summary>
-/// 教务缴退费消息通知（工期.md §十一）：AppService 完成缴费/退款后只调用本类，复用通知中心模板 + 站内信 + 订阅能力。
+/// 教务缴退费消息通知：AppService 完成缴费/退款后只调用本类，复用通知中心模板 + 站内信 + 订阅能力。
 /// 通知只读快照（订单已填金额 + 实收回写），不回查已被软删除的学管/订单信息；发送失败只记日志，不回滚财务写入。
 /// </summary>
 public class EnrollmentFinanceNotifier : ITransientDependency
