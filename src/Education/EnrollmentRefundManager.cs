@@ -127,8 +127,8 @@ public class EnrollmentRefundManager : DomainService
                 // per-course enrollments, with negatives clamped, so remaining counts of 5 and -1
                 // give 5.
                 computedAmount = paidRemaining;
-                var amountEnrollments = await _enrollmentRepository.GetListAsync(e => e.OrderId == orderId, cancellationToken: cancellationToken);
-                computedSessions = amountEnrollments
+                var orderEnrollments = await _enrollmentRepository.GetListAsync(e => e.OrderId == orderId, cancellationToken: cancellationToken);
+                computedSessions = orderEnrollments
                     .Where(e => e.BillingType is CourseBillingType.PerSession or CourseBillingType.PerCourse)
                     .Sum(e => Math.Max(0, e.RemainingSessions));
                 break;
@@ -151,8 +151,8 @@ public class EnrollmentRefundManager : DomainService
                 // Each enrollment may appear on only one item, because ToDictionary throws on a
                 // duplicate key.
                 var itemByEnrollment = mappedItems.ToDictionary(x => x.EnrollmentId!.Value);
-                var sessionEnrollments = await _enrollmentRepository.GetListAsync(e => e.OrderId == orderId, cancellationToken: cancellationToken);
-                var coursePool = sessionEnrollments
+                var orderEnrollments = await _enrollmentRepository.GetListAsync(e => e.OrderId == orderId, cancellationToken: cancellationToken);
+                var coursePool = orderEnrollments
                     .Where(e => e.BillingType is CourseBillingType.PerSession or CourseBillingType.PerCourse)
                     .Sum(e => Math.Max(0, e.RemainingSessions));
                 // The requested count may not exceed the pool summed over all the order's course
@@ -165,7 +165,7 @@ public class EnrollmentRefundManager : DomainService
                 // each at its item's unit price. Example: remaining 6 and 2 at 50 and 80 with 7
                 // requested gives 6×50 + 1×80 = 380.00.
                 var unpriced = sessions.Value;
-                computedAmount = decimal.Round(sessionEnrollments.Where(e => itemByEnrollment.ContainsKey(e.Id))
+                computedAmount = decimal.Round(orderEnrollments.Where(e => itemByEnrollment.ContainsKey(e.Id))
                     .OrderByDescending(e => e.RemainingSessions)
                     .Sum(e =>
                     {
@@ -249,12 +249,12 @@ public class EnrollmentRefundManager : DomainService
             {
                 foreach (var enrollment in active.Where(e => e.BillingType == CourseBillingType.Amount))
                 {
-                    var zero = Math.Max(0m, enrollment.RemainingAmount);
-                    if (zero > 0m)
+                    var clearedAmount = Math.Max(0m, enrollment.RemainingAmount);
+                    if (clearedAmount > 0m)
                     {
-                        enrollment.AdjustAmount(-zero);
+                        enrollment.AdjustAmount(-clearedAmount);
                     }
-                    await InsertRefundLogAsync(refund, enrollment, 0, -zero, cancellationToken);
+                    await InsertRefundLogAsync(refund, enrollment, 0, -clearedAmount, cancellationToken);
                 }
             }
         }
