@@ -317,9 +317,8 @@ public class EnrollmentRefundManager : DomainService
     private async Task<EnrollmentOrder> GetOrderWithDetailsAsync(Guid orderId, CancellationToken cancellationToken)
     {
         var queryable = await _orderRepository.WithDetailsAsync(x => x.Items, x => x.Payments);
-        var order = (await AsyncExecuter.ToListAsync(queryable.Where(x => x.Id == orderId))).FirstOrDefault()
-                    ?? throw new BusinessException("RenraTia:Education:OrderNotFound").WithData("orderId", orderId);
-        return order;
+        return (await AsyncExecuter.ToListAsync(queryable.Where(x => x.Id == orderId))).FirstOrDefault()
+               ?? throw new BusinessException("RenraTia:Education:OrderNotFound").WithData("orderId", orderId);
     }
 
     private async Task InsertRefundLogAsync(
