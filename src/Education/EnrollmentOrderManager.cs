@@ -102,7 +102,7 @@ public class EnrollmentOrderManager : DomainService
         string orderNo;
         // Changing to a null tenant switches to the host context, and disposing the scope restores
         // the caller's tenant before the order is built.
-        using (_currentTenant.Change(default(Guid?)))
+        using (_currentTenant.Change(null))
         {
             // Draws from the "EnrollmentOrder" sequence with a monthly period, so numbering is
             // shared across tenants.
@@ -167,7 +167,7 @@ public class EnrollmentOrderManager : DomainService
                 // to the course's TotalSessions; for example, a 20-session draft at a course price
                 // of 80 yields (20, 80) and an item Amount of 1600.00.
                 var sessions = draft.Sessions
-                    ?? (course.BillingType == CourseBillingType.MonthlyWithSessions ? course.TotalSessions : default(int?));
+                    ?? (course.BillingType == CourseBillingType.MonthlyWithSessions ? course.TotalSessions : null);
                 if (!sessions.HasValue || sessions.Value < 1)
                 {
                     throw new BusinessException("RenraTia:Education:SessionsRequired");
