@@ -52,7 +52,7 @@ public class EnrollmentRefund : FullAuditedAggregateRoot<Guid>, IMultiTenant
         TenantId = tenantId;
         // Required and capped at 32 characters, but stored as given rather than trimmed, unlike
         // the optional text fields.
-        RefundNo = Check.NotNullOrWhiteSpace(refundNo!, nameof(refundNo), 32);
+        RefundNo = Check.NotNullOrWhiteSpace(refundNo, nameof(refundNo), 32);
         OrderId = orderId;
         // Same amount rule as payments: a minimum of 0.01 is checked before rounding to two
         // decimals.
@@ -60,7 +60,7 @@ public class EnrollmentRefund : FullAuditedAggregateRoot<Guid>, IMultiTenant
         // Zero is allowed, meaning a refund that revokes no sessions; 9999 is the inclusive upper
         // bound.
         SessionsToRevoke = Check.Range(sessionsToRevoke, nameof(sessionsToRevoke), 0, 9999);
-        Reason = Check.NotNullOrWhiteSpace(reason!, nameof(reason), 256);
+        Reason = Check.NotNullOrWhiteSpace(reason, nameof(reason), 256);
         Status = EnrollmentRefundStatus.Pending;
         OperatorId = operatorId;
         OperatorName = operatorName.IsNullOrWhiteSpace() ? null : operatorName.Trim();
