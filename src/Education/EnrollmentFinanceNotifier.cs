@@ -82,7 +82,7 @@ public class EnrollmentFinanceNotifier : ITransientDependency
     /// The receiver is the user ID as a string. Every exception from SendAsync, including one from
     /// a faulted task, is caught and logged rather than rethrown.
     /// </summary>
-    private async Task SafeSendAsync(string templateCode, System.Guid receiverUserId, Dictionary<string, object?> model)
+    private async Task SafeSendAsync(string templateCode, Guid receiverUserId, Dictionary<string, object?> model)
     {
         try
         {

@@ -44,10 +44,10 @@ public class LeaveApprovalChainStore : DomainService
         if (string.IsNullOrWhiteSpace(json)) return null;
         try
         {
-            var chain = System.Text.Json.JsonSerializer.Deserialize<LeaveApprovalChain>(json);
+            var chain = JsonSerializer.Deserialize<LeaveApprovalChain>(json);
             return chain is null ? null : Normalize(chain);
         }
-        catch (System.Text.Json.JsonException)
+        catch (JsonException)
         {
             this.Logger.LogWarning("请假审批链配置 JSON 非法，已回退为单级审批。");
             return null;
@@ -98,7 +98,7 @@ public class LeaveApprovalChainStore : DomainService
         }
         // Null properties are left out of the JSON, so a step without a role is stored without a
         // RoleName field.
-        var json = System.Text.Json.JsonSerializer.Serialize(
+        var json = JsonSerializer.Serialize(
             normalized,
             new JsonSerializerOptions
             {
